@@ -255,6 +255,9 @@ internal sealed class VoiceEngine
     /// <summary>Id of the job in progress; blank when idle.</summary>
     internal string BusyId => (_current == null ? null : JsonUtil.S(_current, "id")) ?? "";
 
+    /// <summary>Whether EnsureRunning has what it needs to start this engine.</summary>
+    internal bool Configured => _kind == "fast" ? _fastDir != null : _models.HasValue;
+
     private void EnsureRunning()
     {
         if (_proc != null) return;

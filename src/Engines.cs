@@ -313,8 +313,8 @@ internal sealed class Engines {
     stall.CancelAfter(TimeSpan.FromSeconds(90));       // a stalled peer never ends a read
     using var resp = await http.GetAsync(s.Parts[part], HttpCompletionOption.ResponseHeadersRead, stall.Token);
     if (!resp.IsSuccessStatusCode) throw new IOException($"HTTP {(int)resp.StatusCode}");
-    await using var src = await resp.Content.ReadAsStreamAsync(stall.Token);
-    await using var fs = new FileStream(Partial(s), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 1 << 20);
+    using var src = await resp.Content.ReadAsStreamAsync(stall.Token);
+    using var fs = new FileStream(Partial(s), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 1 << 20);
     // Cut the partial back to the start of this part, so bytes left by an unfinished write are
     // dropped before appending.
     fs.SetLength((long)part * s.PartBytes);

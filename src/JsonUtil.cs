@@ -12,7 +12,7 @@ internal static class JsonUtil
     /// Accepts any numeric node or numeric text parsed with the invariant culture. Returns def when
     /// the key is missing or the value can't be parsed.
     /// </summary>
-    internal static double D(this JsonObject o, string k, double def)
+    internal static double D(this JsonObject o, string k, double def = 0)
     {
         var n = o[k]; if (n == null) return def;
         try { return n.GetValue<double>(); } catch { }

@@ -10,7 +10,7 @@ namespace SelnoLor;
 /// of audio passages with gaps between. Export joins them into one finished file
 /// (m4b by default, or MP3, FLAC or WAV), or writes one file per chapter, with
 /// the music bed and ambience mixed in.</summary>
-internal sealed class Studio
+internal sealed partial class Studio
 {
     internal static readonly Studio Shared = new();
     internal Action<JsonObject>? OnEvent;
@@ -99,7 +99,7 @@ internal sealed class Studio
     /// <summary>Told by the frontend the moment anything changes that would make
     /// a queued export irrelevant: every request submitted so far counts as
     /// cancelled, and each one checks that before and while it runs.</summary>
-    internal void Cancel() => Interlocked.Exchange(ref _cancelledUpTo, Interlocked.Read(ref _submitted));
+    internal void Cancel() { _cancelled = true; Interlocked.Exchange(ref _cancelledUpTo, Interlocked.Read(ref _submitted)); }
 
     /// <summary>One chapter, rendered and leveled to its own targets, with the
     /// music bed and ambience mixed under it. Item start times are measured on
@@ -109,7 +109,7 @@ internal sealed class Studio
     {
         // The caller's stop predicate is checked between items, so a cancelled
         // run doesn't go on decoding and rendering the rest of the chapter.
-        stop ??= () => false;
+        stop ??= () => _cancelled;
         const double rate = 44100;
         var parts = new List<float>();
         var slots = new List<double>();
@@ -155,7 +155,7 @@ internal sealed class Studio
         // 0.25 floor keeps the division finite for a zero or negative speed.
         var marks = slots.Select(m => s.HeadMs / 1000.0 + m / rate / Math.Max(0.25, s.Speed)).ToList();
         var chapter = AudioIO.Resample(parts.ToArray(), rate, vr);
-        chapter = DSP.Render(chapter, vr, s.Speed, 0, s.Tone);
+        chapter = DSP.Render(chapter, vr, s.Speed, 0, s.Tone ?? default);
         if (bed is { Length: > 0 })
             chapter = DSP.MixBed(chapter, bed, vr, s.MusicDB, s.DuckDB, s.FadeIn, s.FadeOut);
         // and the ambience rides under the narration too, ducked less than the music

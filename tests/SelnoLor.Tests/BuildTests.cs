@@ -1,0 +1,80 @@
+using System.Text.Json.Nodes;
+using Valnovik.Common;
+
+namespace SelnoLor.Tests;
+
+/// <summary>The rules the build issue joined: the shared library's start-up pieces, the Studio merge
+/// and the mended first-commit lines.</summary>
+public class BuildTests
+{
+    [Fact]
+    public void NumberWithoutDefaultIsZero()
+    {
+        JsonObject o = new() { ["a"] = 2.5, ["b"] = "3.5" };
+        Assert.Equal(2.5, JsonUtil.D(o, "a"));
+        Assert.Equal(3.5, JsonUtil.D(o, "b"));
+        Assert.Equal(0, JsonUtil.D(o, "missing"));
+    }
+
+    [Fact]
+    public void SecondClaimIsRefusedWhileTheFirstHoldsIt()
+    {
+        ProductInfo p = new("ClaimTest", "ClaimTest", "claim-test-" + Guid.NewGuid().ToString("N"), "1", "", "ClaimTest", null);
+        Assert.False(SingleInstance.IsRunning(p));
+        using (SingleInstance first = SingleInstance.Claim(p))
+        {
+            Assert.NotNull(first);
+            Assert.True(SingleInstance.IsRunning(p));
+            Assert.Null(SingleInstance.Claim(p));
+        }
+        using SingleInstance again = SingleInstance.Claim(p);
+        Assert.NotNull(again);
+    }
+
+    [Fact]
+    public void SelfInstallCopiesIntoAnEmptyInstallDirAndLeavesACurrentOneAlone()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "kb-install-" + Guid.NewGuid().ToString("N"));
+        string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            ProductInfo p = new("SelnoLor", "SelnoLor", "selnolor", Program.Version, "", "SelnoLor", null);
+            AppPaths paths = AppPaths.ForCurrentUser(p);
+            Assert.StartsWith(home, paths.InstallDir);
+            string work = Path.Combine(home, "work");
+            Directory.CreateDirectory(work);
+            // The installed copy is started with the same arguments: the encoder check writes its report.
+            Assert.False(SelfInstall.Run(p, new[] { "--videotest", work, "sw-a" }));
+            Assert.True(File.Exists(paths.InstalledExe));
+            Assert.True(File.Exists(Path.Combine(paths.InstallDir, "NAudio.Core.dll")));
+            string report = Path.Combine(work, "videotest-sw-a.txt");
+            for (int i = 0; i < 300 && !File.Exists(report); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(report));
+
+            // The same version is not copied again.
+            File.Delete(Path.Combine(paths.InstallDir, "NAudio.Core.dll"));
+            Assert.False(SelfInstall.Run(p, new[] { "--videotest", work, "sw-a" }));
+            Assert.False(File.Exists(Path.Combine(paths.InstallDir, "NAudio.Core.dll")));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
+    }
+
+    [Fact]
+    public void CancelStopsTheChapterRenderingOfAnEpubExport()
+    {
+        string wav = Path.Combine(Path.GetTempPath(), "kb-cancel-" + Guid.NewGuid().ToString("N") + ".wav");
+        AudioIO.WriteWav(new float[24000], 24000, wav, 16);
+        var (s, chapters) = Studio.Parse(new JsonObject
+        {
+            ["chapters"] = new JsonArray(new JsonObject { ["title"] = "One", ["items"] = new JsonArray(new JsonObject { ["path"] = wav }) })
+        });
+        Studio studio = Studio.Shared;
+        studio.ResetCancel();
+        Assert.NotEmpty(studio.ChapterAudioMarked(chapters[0], s, null).Audio);
+        studio.Cancel();
+        Assert.Empty(studio.ChapterAudioMarked(chapters[0], s, null).Audio);
+        studio.ResetCancel();
+        Assert.NotEmpty(studio.ChapterAudio(chapters[0], s, null));
+    }
+}
