@@ -78,3 +78,35 @@ public class BuildTests
         Assert.NotEmpty(studio.ChapterAudio(chapters[0], s, null));
     }
 }
+
+/// <summary>The program's Windows API callers, through the stand-in library under Mono.</summary>
+public class WindowsApiTests
+{
+    [Fact]
+    public void FileNamesSortInHumanOrder()
+    {
+        string[] names = { "chapter-10.txt", "Chapter-7.txt", "chapter-26.txt", "chapter-007b.txt" };
+        Assert.Equal(new[] { "Chapter-7.txt", "chapter-007b.txt", "chapter-10.txt", "chapter-26.txt" }, names.OrderBy(n => n, new NaturalOrder()));
+    }
+
+    [Fact]
+    public void RecycledFileGoesToTheTrash()
+    {
+        string trash = Path.Combine(Path.GetTempPath(), "kb-trash-" + Guid.NewGuid().ToString("N"));
+        string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
+        try
+        {
+            string f = Path.Combine(Path.GetTempPath(), "kb-old-book-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(f, "{}");
+            Assert.True(Recycle.Send(f));
+            Assert.True(File.Exists(Path.Combine(trash, "Trash", "files", Path.GetFileName(f))));
+            Assert.False(Recycle.Send(f));
+            // Busy keys and the processor count go through the same library without throwing.
+            Busy.Set("test", true);
+            Busy.Set("test", false);
+            Assert.InRange(Sys.Threads, 2, 8);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
+    }
+}
