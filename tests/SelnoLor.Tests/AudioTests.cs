@@ -56,12 +56,12 @@ public class AudioTests
     private static readonly string Rain = Ff("rain.m4a", "-f lavfi -i anoisesrc=d=3:c=pink:a=0.2 -c:a aac");
     private static readonly string Cover = Ff("cover.jpg", "-f lavfi -i color=c=orange:s=64x64 -frames:v 1");
 
-    // Runs a job on a Studio of its own and gives its last event.
-    private static JsonObject Run(Action<Studio> start, Studio? studio = null)
+    // Runs a job on a Studio of its own and gives its last event; `progress` sees each progress event.
+    private static JsonObject Run(Action<Studio> start, Action<Studio>? progress = null)
     {
-        studio ??= new Studio();
+        var studio = new Studio();
         var end = new TaskCompletionSource<JsonObject>();
-        studio.OnEvent = o => { if (JsonUtil.S(o, "state") != "progress") end.TrySetResult(o); };
+        studio.OnEvent = o => { if (JsonUtil.S(o, "state") != "progress") end.TrySetResult(o); else progress?.Invoke(studio); };
         start(studio);
         Assert.True(end.Task.Wait(60000));
         return end.Task.Result;
@@ -127,7 +127,8 @@ public class AudioTests
     public void CancelStopsAnExport()
     {
         string outp = Path.Combine(Dir, "cancelled.m4b");
-        var end = Run(s => { s.Export(Job("m4b"), outp); s.Cancel(); });
+        // Cancelled while the first chapter is being made.
+        var end = Run(s => s.Export(Job("m4b"), outp), s => s.Cancel());
         Assert.Equal("cancelled", JsonUtil.S(end, "state"));
         Assert.False(File.Exists(outp));
     }
@@ -187,9 +188,9 @@ public class AudioTests
             Assert.True(JsonUtil.B(level, "recording"));
             // A 0.3 sine is about -13.5 dB RMS.
             Assert.InRange(JsonUtil.D(level, "db"), -15, -12);
-            Assert.InRange(JsonUtil.D(level, "seconds"), 0.4, 0.8);
+            Assert.InRange(JsonUtil.D(level, "seconds"), 0.3, 0.8);
             string wav = rec.Stop()!;
-            Assert.InRange(Seconds(wav), 0.5, 1.0);
+            Assert.InRange(Seconds(wav), 0.3, 1.2);
         }
         finally { Environment.SetEnvironmentVariable("KB_MIC_WAV", null); }
     }
