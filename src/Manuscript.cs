@@ -137,9 +137,10 @@ internal static class Manuscript {
         // A word starts a new band when its centre is below the band's bottom, or more than two
         // body heights above its top, as when text jumps back up to a new column.
         bool below = cy < prevBottom, above = cy > prevTop + body * 2;
-        // A gap of more than half a body height between the band's bottom and the new word's top,
-        // or a jump upward, marks a paragraph break above the new band.
-        if (below | above) { var gap = prevBottom - r.Top; bands.Add((new() { w }, gap > body * 0.5 | above)); prevBottom = r.Bottom; prevTop = r.Top; continue; }
+        // A gap of more than one and a half body heights between the band's bottom (its baseline:
+        // PdfPig's word boxes leave descenders out) and the new word's top, or a jump upward, marks
+        // a paragraph break above the new band.
+        if (below | above) { var gap = prevBottom - r.Top; bands.Add((new() { w }, gap > body * 1.5 | above)); prevBottom = r.Bottom; prevTop = r.Top; continue; }
         // A word on the same line widens the band, so later words are compared against the union
         // of its heights.
         prevBottom = Math.Min(prevBottom, r.Bottom); prevTop = Math.Max(prevTop, r.Top);
