@@ -125,13 +125,15 @@ internal static class Scan
 
     /// <summary>A Safari .webarchive is a binary property list whose WebMainResource holds the page's
     /// bytes. Manuscript hands it over as text (UTF-8, else code page 1256, both byte for byte), so the
-    /// bytes are got back first: the reading whose length fits the list's trailer is the right one.</summary>
+    /// bytes are got back first: the reading whose length fits the list's trailer is the right one.
+    /// An archive with no page in it gives "".</summary>
     static string WebArchive(string s)
     {
         foreach (var enc in new[] { Encoding.GetEncoding(1256), Encoding.UTF8 })
         {
             byte[] b = enc.GetBytes(s);
             int n = b.Length;
+            if (n < 40) continue;
             long Be(long at, int len) { long v = 0; for (int i = 0; i < len; i++) v = v << 8 | b[at + i]; return v; }
             int offSize = b[n - 26], refSize = b[n - 25];
             long count = Be(n - 24, 8), top = Be(n - 16, 8), table = Be(n - 8, 8);
@@ -160,6 +162,6 @@ internal static class Scan
                 return charset.GetString(page);
             }
         }
-        return s;
+        return "";
     }
 }

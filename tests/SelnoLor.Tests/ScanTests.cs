@@ -165,6 +165,7 @@ public class ScanTests : IDisposable
     public void EmptyOrUnreadableFilesEndInManuscriptsError()
     {
         Assert.Equal("empty", Assert.Throws<InvalidDataException>(() => Manuscript.Read(File_("blank.html", "<html><body><nav>Home</nav></body></html>"))).Message);
+        Assert.Equal("empty", Assert.Throws<InvalidDataException>(() => Manuscript.Read(File_("broken.webarchive", [.. Encoding.ASCII.GetBytes("bplist00"), .. new byte[40]]))).Message);
         Assert.Equal("doc", Assert.Throws<InvalidDataException>(() => Manuscript.Read(File_("junk.doc", new byte[600]))).Message);
         using (SKBitmap white = new(300, 200)) using (SKCanvas cv = new(white))
         {
