@@ -1,6 +1,6 @@
 namespace NAudio.MediaFoundation
 {
-    public static class MediaFoundationApi { public static void Startup() { } }
+    public static partial class MediaFoundationApi { public static void Startup() { } }
 }
 namespace NAudio.Wave
 {
