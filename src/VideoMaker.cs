@@ -85,8 +85,10 @@ internal sealed class VideoMaker
     // Returns the video's length in seconds, or -1 when cancelled.
     private double Build(JsonObject o, string path)
     {
-        // The narration as an export renders it, chapter by chapter, keeping each item's start for the captions.
+        // The look first, so a backdrop that can't be read fails before the narration is rendered.
         using Look k = new(o);
+        // The narration as an export renders it, chapter by chapter, keeping each item's start for the
+        // captions; its own stop, so a cancel here leaves Studio's exports alone.
         var (s, chapters) = Studio.Parse(o);
         float[]? music = null;
         if (s.MusicPath != null) try { music = AudioIO.Read(s.MusicPath, 44100); } catch (Exception) { }
