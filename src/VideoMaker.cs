@@ -9,4 +9,5 @@ internal sealed class VideoMaker
     internal JsonObject Thumbs(string theme, string cover) => new();
     internal bool Still(JsonObject o, string path) => false;
     internal void Make(JsonObject o, string path) { }
+    internal void Cancel() { }
 }
