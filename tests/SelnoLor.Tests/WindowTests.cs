@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 
-// The classes behind the window are shared singletons (engines, studio, store): one test at a time.
 
 namespace SelnoLor.Tests;
 
