@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 
-
 namespace SelnoLor.Tests;
 
 /// <summary>Each job's page command through MainForm's router, as an automated run sends it (paths in
