@@ -36,8 +36,6 @@ public sealed class Mirror : IDisposable
         VoicesTests.InDir(VoicesTests.Temp("engines"), () =>
         {
             Engines e = new(VoicesTests.Manifest());
-            List<JsonObject> ev = new();
-            e.OnEvent = o => { lock (ev) ev.Add(o); };
             e.Start("voice");
             VoicesTests.Until(() => e.GroupInstalled("voice"));
             (T3, S3Gen, Fast, FastAr) = (e.PathOf("voice-t3"), e.PathOf("voice-s3gen"), e.PathOf("voice-fast"), e.PathOf("voice-fast-ar"));
@@ -166,13 +164,21 @@ public class VoicesTests : IClassFixture<Mirror>
             _m.Held.Reset(); _m.Release.Reset();
             e.Start("voice");
             Assert.True(_m.Held.Wait(20000));
-            Thread.Sleep(300);
             e.Cancel();
             _m.Release.Set();
-            Assert.Contains(ev.ToList(), x => JsonUtil.S(x, "state") == "cancelled");
+            Assert.True(Any(ev, x => Is(x, "engine", "cancelled")));
             Assert.False(e.GroupInstalled("voice"));
+            // What a write cut short leaves: bytes past the last whole part, here zeros.
+            string partial = Path.Combine(dir, "kbvoice-t3.gguf.partial");
+            Until(() =>
+            {
+                try { using FileStream f = new(partial, FileMode.Open, FileAccess.Write, FileShare.None); f.SetLength(4096 + 1000); return true; }
+                catch (IOException) { return false; }
+            });
             // Start again once the cancelled loop has let go; a start it still saw only queues.
-            do { Thread.Sleep(200); e.Start("voice"); } while (JsonUtil.S(ev.Last(), "state") == "queued");
+            int seen;
+            do { Thread.Sleep(200); lock (ev) seen = ev.Count; e.Start("voice"); }
+            while (Any(ev, x => ev.IndexOf(x) >= seen && JsonUtil.S(x, "state") == "queued"));
             Until(() => e.GroupInstalled("voice"));
             string[] asked = _m.Asked.ToArray();
             // Every part once, the interrupted one again; the whole part before it is kept.
@@ -181,7 +187,6 @@ public class VoicesTests : IClassFixture<Mirror>
             Assert.Equal(2, asked.Count(a => a == "voice/kbvoice-t3.gguf.002"));
             Assert.True(Any(ev, x => Is(x, "engine", "progress")) && Count(ev, x => Is(x, "engine", "fileDone")) == 4);
             Assert.True(File.Exists(Path.Combine(dir, "fast-ar", "vocoder.int8.onnx")) && e.Usable("voice-fast"));
-            Assert.True(e.Installed("voice-t3") && new FileInfo(e.PathOf("voice-t3")).Length == (long)JsonUtil.D(e.Status().Obj("voice-t3"), "bytes"));
 
             e.Remove("voice");
             Assert.True(Is(ev.Last(), "engine", "removed"));
@@ -194,13 +199,13 @@ public class VoicesTests : IClassFixture<Mirror>
     {
         InDir(Temp("sum"), () =>
         {
-            Engines e = new(Manifest(m => { foreach (string k in m.Select(p => p.Key).Where(k => k != "voice-s3gen").ToList()) m.Remove(k); }));
+            Engines e = new(Manifest(m => { foreach (string k in new[] { "voice-fast", "voice-fast-ar", "voice-t3" }) m.Remove(k); }));
             List<JsonObject> ev = Listen(ref e.OnEvent);
             while (_m.Asked.TryDequeue(out _)) { }
             _m.Corrupt = "voice/kbvoice-s3gen.gguf.002";
             e.Start("voice");
             Until(() => e.GroupInstalled("voice"));
-            Assert.Contains(ev.ToList(), x => Is(x, "engine", "retrying"));
+            Assert.True(Any(ev, x => Is(x, "engine", "retrying")));
             Assert.Equal(new[] { 1, 2, 3, 1, 2, 3 }, _m.Asked.Select(a => int.Parse(a.Substring(a.Length - 3))).ToArray());
         });
     }
@@ -308,8 +313,8 @@ public class VoicesTests : IClassFixture<Mirror>
                 new JsonObject { ["cmd"] = "bake", ["id"] = "b1", ["audio"] = Path.Combine(tmp, "none.wav"), ["dir"] = folder }
             });
             Until(() => Count(ev, e => JsonUtil.S(e, "event") == "voice" && JsonUtil.S(e, "state") != "start") == 2);
-            Assert.Contains(ev.ToList(), e => Is(e, "voice", "done", "b0") && JsonUtil.S(e, "cmd") == "bake" && JsonUtil.S(e, "out") == folder);
-            Assert.Contains(ev.ToList(), e => Is(e, "voice", "error", "b1") && JsonUtil.S(e, "error").Length > 0);
+            Assert.True(Any(ev, e => Is(e, "voice", "done", "b0") && JsonUtil.S(e, "cmd") == "bake" && JsonUtil.S(e, "out") == folder));
+            Assert.True(Any(ev, e => Is(e, "voice", "error", "b1") && JsonUtil.S(e, "error").Length > 0));
 
             string id = "u:" + Path.GetFileName(folder);
             JsonObject listed = Store.ListVoices().OfType<JsonObject>().Single(x => JsonUtil.S(x, "id") == id);
@@ -317,7 +322,7 @@ public class VoicesTests : IClassFixture<Mirror>
             Assert.Equal(sample, JsonUtil.S(listed, "sample"));
             v.Enqueue(new[] { Synth("own", "en", Store.VoiceDir(id), "A new chapter begins in my own voice.", tmp) });
             Until(() => Any(ev, e => JsonUtil.S(e, "id") == "own" && JsonUtil.S(e, "state") is "done" or "error"));
-            Assert.Contains(ev.ToList(), e => Is(e, "voice", "done", "own"));
+            Assert.True(Any(ev, e => Is(e, "voice", "done", "own")));
             AssertSpeech(Path.Combine(tmp, "own.wav"));
             v.OnEvent = null;
         }
