@@ -86,14 +86,13 @@ static class Engine {
       amp = 100 + (emb[1] + 20) * 4;
     } else if (meta.S("espeak").Length > 0) variant = meta.S("espeak").Split('+').Last();
     else {
-      double sid = job["sid"] != null ? job.D("sid", -1) : meta.D("sid", -1);
+      int sid = (int)(job["sid"] != null ? job.D("sid", -1) : meta.D("sid", -1));
       if (sid < 0) throw new ArgumentException("synth needs a voice folder or a sid");
       // Even speakers are women, odd ones men, as the built-in fast voices list them.
-      int n = (int)sid;
-      variant = n % 2 == 0 ? $"f{1 + n / 2 % 5}" : $"m{1 + n / 2 % 7}";
+      variant = sid % 2 == 0 ? $"f{1 + sid / 2 % 5}" : $"m{1 + sid / 2 % 7}";
     }
     string accent = lang == "ar" ? "ar" : meta.S("espeak").Contains('+') ? meta.S("espeak").Split('+')[0] : "en-us";
-    pitch += 6 * job.D("pitch");
+    pitch += 6 * job.D("pitch");   // a unit of the job's pitch is six of espeak's 0-99 steps
     int wpm = (int)(175 * Math.Max(0.5, Math.Min(2, job.D("speed", 1))));
     // The text goes by file: quotes in it would need escaping on a command line.
     string txt = Path.GetTempFileName();
