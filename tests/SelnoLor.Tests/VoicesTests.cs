@@ -2,15 +2,17 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace SelnoLor.Tests;
 
-/// <summary>The engine mirror (stubs/engine-mirror) served on 127.0.0.1; it can spoil one part or
-/// stop halfway through one until released.</summary>
+/// <summary>The engine mirror (stubs/engine-mirror) served on 127.0.0.1, one GET per connection; it
+/// can spoil one part or stop halfway through one until released. (Mono's HttpListener at times
+/// stops answering after other tests ran, so this is plain TCP.)</summary>
 public sealed class Mirror : IDisposable
 {
-    private readonly HttpListener _http = new();
+    private readonly TcpListener _tcp = new(IPAddress.Loopback, 0);
     private readonly string _root;
     internal readonly string Base;
     internal readonly ConcurrentQueue<string> Asked = new();
@@ -23,13 +25,9 @@ public sealed class Mirror : IDisposable
         string d = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(d, "stubs", "engine-mirror"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
         _root = Path.Combine(d, "stubs", "engine-mirror");
-        TcpListener probe = new(IPAddress.Loopback, 0);
-        probe.Start();
-        Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _http.Prefixes.Add(Base);
-        _http.Start();
-        Task.Run(Serve);
+        _tcp.Start();
+        Base = $"http://127.0.0.1:{((IPEndPoint)_tcp.LocalEndpoint).Port}/";
+        new Thread(Serve) { IsBackground = true }.Start();
         Environment.SetEnvironmentVariable("KB_ENGINES_BASE", Base);
         Environment.SetEnvironmentVariable("KB_STORE", Environment.GetEnvironmentVariable("KB_STORE") ?? VoicesTests.Temp("store"));
         // The voice engines every narration test uses, downloaded once by the program's own code.
@@ -42,44 +40,45 @@ public sealed class Mirror : IDisposable
         });
     }
 
-    private async Task Serve()
+    private void Serve()
     {
-        while (_http.IsListening)
+        while (true)
         {
-            HttpListenerContext c;
-            try { c = await _http.GetContextAsync(); } catch (Exception) { return; }
-            _ = Task.Run(() => Answer(c));
+            TcpClient c;
+            try { c = _tcp.AcceptTcpClient(); } catch (Exception) { return; }
+            new Thread(() => Answer(c)) { IsBackground = true }.Start();
         }
     }
 
-    private void Answer(HttpListenerContext c)
+    private void Answer(TcpClient c)
     {
-        string name = c.Request.Url.AbsolutePath.TrimStart('/');
-        Asked.Enqueue(name);
-        try
-        {
-            string file = Path.Combine(_root, name);
-            if (!File.Exists(file)) { c.Response.StatusCode = 404; c.Response.Close(); return; }
-            byte[] b = File.ReadAllBytes(file);
-            c.Response.ContentLength64 = b.Length;
-            if (name == Corrupt) { Corrupt = null; b[b.Length / 2] ^= 0x5A; }
-            if (name == Hold)
+        using (c)
+            try
             {
-                Hold = null;
-                c.Response.OutputStream.Write(b, 0, b.Length / 2);
-                c.Response.OutputStream.Flush();
-                Held.Set();
-                Release.Wait();
-                c.Response.Abort();
-                return;
+                NetworkStream s = c.GetStream();
+                StreamReader r = new(s);
+                string name = r.ReadLine().Split(' ')[1].TrimStart('/');
+                while (r.ReadLine() is { Length: > 0 }) { }
+                Asked.Enqueue(name);
+                string file = Path.Combine(_root, name);
+                byte[] b = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+                byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(File.Exists(file) ? "200 OK" : "404 Not Found")}\r\nContent-Length: {b.Length}\r\nConnection: close\r\n\r\n");
+                s.Write(head, 0, head.Length);
+                if (name == Corrupt) { Corrupt = null; b[b.Length / 2] ^= 0x5A; }
+                if (name == Hold)
+                {
+                    Hold = null;
+                    s.Write(b, 0, b.Length / 2);
+                    Held.Set();
+                    Release.Wait();
+                    return;
+                }
+                s.Write(b, 0, b.Length);
             }
-            c.Response.OutputStream.Write(b, 0, b.Length);
-            c.Response.Close();
-        }
-        catch (Exception) { }
+            catch (Exception) { }
     }
 
-    public void Dispose() => _http.Close();
+    public void Dispose() => _tcp.Stop();
 }
 
 /// <summary>Issue 5: the engine download, narration with the studio and the fast voice, a voice from a
