@@ -149,8 +149,7 @@ namespace System.Runtime.CompilerServices
     {
         public static T[] GetSubArray<T>(T[] array, Range range)
         {
-            // Not GetOffsetAndLength: its ValueTuple is another type where the test host loads its own System.ValueTuple.
-            int offset = range.Start.GetOffset(array.Length), length = range.End.GetOffset(array.Length) - offset;
+            (int offset, int length) = range.GetOffsetAndLength(array.Length);
             T[] a = new T[length];
             Array.Copy(array, offset, a, 0, length);
             return a;

@@ -15,7 +15,7 @@ static class Engine {
   static int Main(string[] argv) {
     for (int i = 0; i < argv.Length; i++)
       if (argv[i].StartsWith("--"))
-        Args[argv[i][2..]] = i + 1 < argv.Length && !argv[i + 1].StartsWith("--") ? argv[++i] : "";
+        Args[argv[i].Substring(2)] = i + 1 < argv.Length && !argv[i + 1].StartsWith("--") ? argv[++i] : "";
     string role = Path.GetFileNameWithoutExtension(typeof(Engine).Assembly.Location);
     // A model that is missing or is no model ends the start before "ready": the host counts a failed start.
     string? bad = role switch {
