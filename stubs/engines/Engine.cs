@@ -64,6 +64,7 @@ static class Engine {
   // One line of speech. The voice is the folder's speaker_emb.npy (a baked voice), else its
   // voice.json "espeak" voice (a built-in studio voice), else the speaker number "sid".
   static void Synth(JsonObject job, bool fast) {
+    var sw = Stopwatch.StartNew();
     string text = job.S("text"), outp = job.S("out"), dir = job.S("voice");
     if (text.Trim().Length == 0 || outp.Length == 0) throw new ArgumentException("synth needs text and out");
     if (job["cfm_steps"] != null && job.D("cfm_steps") < 1) throw new ArgumentException("cfm_steps must be 1 or more");
@@ -101,6 +102,15 @@ static class Engine {
       Run("espeak-ng", $"-b 1 -v {accent}+{variant} -s {wpm} -p {(int)Math.Max(0, Math.Min(99, pitch))} -a {(int)Math.Max(20, Math.Min(200, amp))} -w \"{outp}\" -f \"{txt}\"");
     } finally { File.Delete(txt); }
     if (!File.Exists(outp) || new FileInfo(outp).Length <= 44) throw new IOException("no speech written");
+    // The studio model speaks at about real time on a processor; the stand-in keeps that pace, so a
+    // pause or a cancel meets a line still in progress as it would there.
+    if (!fast) {
+      using var f = File.OpenRead(outp);
+      var head = new byte[44];
+      f.Read(head, 0, 44);
+      double ms = (f.Length - 44) * 1000.0 / BitConverter.ToInt32(head, 28);
+      Thread.Sleep((int)Math.Max(0, ms - sw.ElapsedMilliseconds));
+    }
   }
 
   // A voice from a recording: the sample's median pitch and its level while voiced.
