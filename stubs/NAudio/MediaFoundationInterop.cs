@@ -114,8 +114,6 @@ internal static class Mf
         FrameRate = new("c459a2e8-3d2c-4e44-b132-fee5156c7bb0"), Stride = new("644b4e48-1e02-4516-b0eb-c01ca9d49ac6"),
         VideoProcessing = new("fb394f3d-ccf1-42ee-bbb3-f9b845d5681d");
 
-    internal static string Q(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
-
     // ffmpeg or ffprobe with its standard input always taken, so it never reads the program's own.
     internal static Process Start(string exe, string args, StringBuilder err, bool output)
     {
@@ -216,13 +214,13 @@ internal sealed class SinkWriter(string url) : IMFSinkWriter, IDisposable
                 t.Input.GetUINT64(Mf.FrameRate, out long rate);
                 int w = (int)(size >> 32), h = (int)size, num = (int)(rate >> 32), den = (int)rate;
                 (t.Unit, t.PerSecond) = (w * h * 3 / 2, (double)num / den);
-                t.Enc = Mf.Start("ffmpeg", $"-f rawvideo -pix_fmt nv12 -s {w}x{h} -framerate {num}/{den} -i - -c:v libx264 -preset veryfast -b:v {t.Target.U32(MediaFoundationAttributes.MF_MT_AVG_BITRATE)} -pix_fmt yuv420p -y {Mf.Q(t.Tmp)}", t.Err, false);
+                t.Enc = Mf.Start("ffmpeg", $"-f rawvideo -pix_fmt nv12 -s {w}x{h} -framerate {num}/{den} -i - -c:v libx264 -preset veryfast -b:v {t.Target.U32(MediaFoundationAttributes.MF_MT_AVG_BITRATE)} -pix_fmt yuv420p -y {Ffmpeg.Q(t.Tmp)}", t.Err, false);
             }
             else
             {
                 int rate = t.Input.U32(MediaFoundationAttributes.MF_MT_AUDIO_SAMPLES_PER_SECOND), ch = t.Input.U32(MediaFoundationAttributes.MF_MT_AUDIO_NUM_CHANNELS);
                 (t.Unit, t.PerSecond) = (2 * ch, rate);
-                t.Enc = Mf.Start("ffmpeg", $"-f s16le -ar {rate} -ac {ch} -i - -c:a aac -b:a {t.Target.U32(MediaFoundationAttributes.MF_MT_AUDIO_AVG_BYTES_PER_SECOND) * 8} -y {Mf.Q(t.Tmp)}", t.Err, false);
+                t.Enc = Mf.Start("ffmpeg", $"-f s16le -ar {rate} -ac {ch} -i - -c:a aac -b:a {t.Target.U32(MediaFoundationAttributes.MF_MT_AUDIO_AVG_BYTES_PER_SECOND) * 8} -y {Ffmpeg.Q(t.Tmp)}", t.Err, false);
             }
         }
     }
@@ -259,8 +257,8 @@ internal sealed class SinkWriter(string url) : IMFSinkWriter, IDisposable
             if (t.Enc.ExitCode != 0) throw Mf.Failed("encoding failed", t.Err);
         }
         StringBuilder err = new();
-        string inputs = string.Concat(_tracks.Select(t => " -i " + Mf.Q(t.Tmp))), maps = string.Concat(_tracks.Select((_, i) => $" -map {i}"));
-        using (Process mux = Mf.Start("ffmpeg", $"{inputs}{maps} -c copy -movflags +faststart -y {Mf.Q(url)}", err, false))
+        string inputs = string.Concat(_tracks.Select(t => " -i " + Ffmpeg.Q(t.Tmp))), maps = string.Concat(_tracks.Select((_, i) => $" -map {i}"));
+        using (Process mux = Mf.Start("ffmpeg", $"{inputs}{maps} -c copy -movflags +faststart -y {Ffmpeg.Q(url)}", err, false))
         {
             mux.StandardInput.Close();
             mux.WaitForExit();
@@ -300,7 +298,7 @@ internal sealed class SourceReader : IMFSourceReader, IDisposable
         _processing = attrs != null && attrs.Items.ContainsKey(Mf.VideoProcessing);
         StringBuilder err = new();
         string info;
-        using (Process p = Mf.Start("ffprobe", $"-select_streams v:0 -show_entries stream=width,height,avg_frame_rate -of csv=p=0 {Mf.Q(url)}", err, true))
+        using (Process p = Mf.Start("ffprobe", $"-select_streams v:0 -show_entries stream=width,height,avg_frame_rate -of csv=p=0 {Ffmpeg.Q(url)}", err, true))
         {
             p.StandardInput.Close();
             info = p.StandardOutput.ReadToEnd().Trim();
@@ -339,7 +337,7 @@ internal sealed class SourceReader : IMFSourceReader, IDisposable
     {
         if (!_selected || !_rgb) throw new COMException("no video stream selected in RGB32", Mf.InvalidRequest);
         // Rotation tags are left alone, as Media Foundation leaves them, so the pictures keep the probed size.
-        _dec ??= Mf.Start("ffmpeg", $"-noautorotate -i {Mf.Q(_url)} -an -vf fps={_fps} -f rawvideo -pix_fmt bgra -", _err, true);
+        _dec ??= Mf.Start("ffmpeg", $"-noautorotate -i {Ffmpeg.Q(_url)} -an -vf fps={_fps} -f rawvideo -pix_fmt bgra -", _err, true);
         MemoryBuffer b = new(_w * _h * 4);
         Stream s = _dec.StandardOutput.BaseStream;
         int got = 0;
