@@ -47,7 +47,7 @@ public static class SelfInstall
     private const string Stamp = "version.txt";
 
     /// <summary>True when this is the installed copy and should go on; false when the installed copy
-    /// was started in its place (or could not be) and this one should end.</summary>
+    /// ran in its place (or could not be started) and this one should end.</summary>
     public static bool Run(ProductInfo p, string[] args)
     {
         AppPaths paths = AppPaths.ForCurrentUser(p);
@@ -67,8 +67,12 @@ public static class SelfInstall
             // Written last, so an interrupted copy is taken up again at the next start.
             File.WriteAllText(stamp, p.Version);
         }
-        Process.Start(new ProcessStartInfo(paths.InstalledExe, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        // The installed copy works in its own folder, so a file named relative to this start is passed
+        // in full; this start waits for it, so the display and the terminal stay with it.
+        using Process copy = Process.Start(new ProcessStartInfo(paths.InstalledExe,
+            string.Join(" ", args.Select(a => "\"" + (File.Exists(a) || Directory.Exists(a) ? Path.GetFullPath(a) : a) + "\"")))
         { UseShellExecute = false, WorkingDirectory = install });
+        copy.WaitForExit();
         return false;
     }
 }

@@ -44,13 +44,15 @@ public class BuildTests
             Assert.StartsWith(home, paths.InstallDir);
             string work = Path.Combine(home, "work");
             Directory.CreateDirectory(work);
-            // The installed copy is started with the same arguments: the encoder check writes its report.
-            Assert.False(SelfInstall.Run(p, new[] { "--videotest", work, "sw-a" }));
+            // The installed copy is started with the same arguments, a relative path in full, and waited
+            // for: the encoder check has written its report into this start's folder when Run returns.
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = home;
+            try { Assert.False(SelfInstall.Run(p, new[] { "--videotest", "work", "sw-a" })); }
+            finally { Environment.CurrentDirectory = cwd; }
             Assert.True(File.Exists(paths.InstalledExe));
             Assert.True(File.Exists(Path.Combine(paths.InstallDir, "NAudio.Core.dll")));
-            string report = Path.Combine(work, "videotest-sw-a.txt");
-            for (int i = 0; i < 300 && !File.Exists(report); i++) Thread.Sleep(100);
-            Assert.True(File.Exists(report));
+            Assert.True(File.Exists(Path.Combine(work, "videotest-sw-a.txt")));
 
             // The same version is not copied again.
             File.Delete(Path.Combine(paths.InstallDir, "NAudio.Core.dll"));
