@@ -356,7 +356,8 @@ internal static class Manuscript {
     string? text = null; Exception? err = null;
     var thread = new Thread(() => {
       try {
-        using var rtb = new RichTextBox();
+        // Big enough that Select never scrolls: under Mono a scroll from this thread deadlocks in X11.
+        using var rtb = new RichTextBox { Size = new Size(20000, 200000) };
         rtb.LoadFile(path, RichTextBoxStreamType.RichText);
         var paras = new List<(string Text, double Size, bool Bold, bool Heading)>();
         int offset = 0;

@@ -63,7 +63,14 @@ public class WindowTests
         // A file of no known kind is answered with the reader's error and the file.
         r = await Run(new() { ["cmd"] = "manuscript", ["path"] = File1("notes.xyz", "x") });
         Assert.Equal("type", JsonUtil.S(r, "error"));
-    }
+        // A word processor's RTF (spacing, Arabic), one page and eighty, keeps every heading.
+        string page = @"\pard\sb240\sa120\b\fs36 Chapter One\par\pard\sa200\b0\fs22 The keeper climbed the stairs.\par\pard\rtlpar\sa200 \u1608?\u1589?\u1604?\u1578?.\par";
+        foreach (int n in new[] { 1, 80 })
+        {
+            r = await Run(new() { ["cmd"] = "manuscript", ["paths"] = new JsonArray(File1($"story{n}.rtf", @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}" + string.Concat(Enumerable.Repeat(page, n)) + "}")) });
+            string text = JsonUtil.S(JsonUtil.Objs(JsonUtil.Obj(r, "book"), "chapters").First(), "text");
+            Assert.Equal((n, n), (text.Split('\n').Count(l => l == "# Chapter One"), text.Split('\n').Count(l => l == "وصلت.")));
+        }
 
     [Fact]
     public async Task AVoiceIsMadeFromARecording()
