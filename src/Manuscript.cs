@@ -174,7 +174,7 @@ internal static class Manuscript {
     var lbw = w.Letters[^1].GlyphRectangle.Left;
     // If the first letter sits left of the last one, the letters came out in visual order, so they
     // are reversed into logical order.
-    if (lbw > first) return new string(x.Reverse().ToArray());
+    if (lbw > first) return string.Concat(w.Letters.Reverse().Select(l => l.Value));
     return x;
   }
   static bool IsArabic(char c) => c is >= '\u0600' and <= '\u06FF' or >= '\u0750' and <= '\u077F' or >= '\uFB50' and <= '\uFDFF' or >= '\uFE70' and <= '\uFEFF';
