@@ -245,8 +245,8 @@ internal static class Project
                 foreach (var (abs, rel) in media)
                 {
                     var zip = rel?.ToString() ?? "";
-                    var dest = Path.Combine(target, zip.Replace('/', '\\'));
-                    var from = Path.Combine(tmp, zip.Replace('/', '\\'));
+                    var dest = Path.Combine(target, zip.Replace('/', Path.DirectorySeparatorChar));
+                    var from = Path.Combine(tmp, zip.Replace('/', Path.DirectorySeparatorChar));
                     // The zip names come from the manifest, so a name such as "../x" that resolves
                     // outside the book or the extraction folder is skipped.
                     if (!IsUnder(target, dest) || !IsUnder(tmp, from)) continue;

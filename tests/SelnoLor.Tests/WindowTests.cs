@@ -71,6 +71,7 @@ public class WindowTests
             string text = JsonUtil.S(JsonUtil.Objs(JsonUtil.Obj(r, "book"), "chapters").First(), "text");
             Assert.Equal((n, n), (text.Split('\n').Count(l => l == "# Chapter One"), text.Split('\n').Count(l => l == "وصلت.")));
         }
+    }
 
     [Fact]
     public async Task AVoiceIsMadeFromARecording()
@@ -153,11 +154,15 @@ public class WindowTests
     [Fact]
     public async Task AProjectIsSavedOpenedAndPackaged()
     {
-        string id = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8), kbab = Path.Combine(Tmp, id + ".kbab");
-        await Run(new() { ["cmd"] = "book.save", ["id"] = id, ["book"] = new JsonObject { ["title"] = "Gull", ["dir"] = Store.BookDir(id) } });
-        Assert.Equal(kbab, JsonUtil.S(await Run(new() { ["cmd"] = "project.save", ["id"] = id, ["name"] = "Gull", ["path"] = kbab }), "path"));
+        string id = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8), kbab = Path.Combine(Tmp, id + ".kbab"), bed = File1("bed.mp3", "ID3");
+        JsonObject book = new() { ["title"] = "Gull", ["dir"] = Store.BookDir(id), ["music"] = new JsonObject { ["path"] = bed } };
+        await Run(new() { ["cmd"] = "book.save", ["id"] = id, ["book"] = book });
+        Assert.Equal(kbab, JsonUtil.S(await Run(new() { ["cmd"] = "project.save", ["id"] = id, ["name"] = "Gull", ["media"] = new JsonArray(bed), ["path"] = kbab }), "path"));
         string opened = JsonUtil.S(await Run(new() { ["cmd"] = "project.open", ["path"] = kbab }), "id");
         Assert.Contains(Store.BookDir(opened), Store.LoadBook(opened));
+        // The music bed lands in the opened book's media folder, and the book's music points at it.
+        string music = Path.Combine(Store.BookDir(opened), "media", "1-bed.mp3");
+        Assert.Equal((true, music), (File.Exists(music), JsonUtil.S(JsonUtil.Obj(JsonUtil.Obj(await Run(new() { ["cmd"] = "book.load", ["id"] = opened }), "book"), "music"), "path")));
         string dir = JsonUtil.S(await Run(new() { ["cmd"] = "project.package", ["id"] = id, ["name"] = "Gull", ["path"] = Tmp }), "dir");
         Assert.True(File.Exists(Path.Combine(dir, "Gull.kbab")) && File.Exists(Path.Combine(dir, "Contents.txt")));
     }
