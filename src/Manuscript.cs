@@ -174,7 +174,7 @@ internal static class Manuscript {
     var lbw = w.Letters[^1].GlyphRectangle.Left;
     // If the first letter sits left of the last one, the letters came out in visual order, so they
     // are reversed into logical order.
-    if (lbw > first) return new string(x.Reverse().ToArray());
+    if (lbw > first) return string.Concat(w.Letters.Reverse().Select(l => l.Value));
     return x;
   }
   static bool IsArabic(char c) => c is >= '\u0600' and <= '\u06FF' or >= '\u0750' and <= '\u077F' or >= '\uFB50' and <= '\uFDFF' or >= '\uFE70' and <= '\uFEFF';
@@ -356,7 +356,8 @@ internal static class Manuscript {
     string? text = null; Exception? err = null;
     var thread = new Thread(() => {
       try {
-        using var rtb = new RichTextBox();
+        // Big enough that Select never scrolls: under Mono a scroll from this thread deadlocks in X11.
+        using var rtb = new RichTextBox { Size = new Size(20000, 200000) };
         rtb.LoadFile(path, RichTextBoxStreamType.RichText);
         var paras = new List<(string Text, double Size, bool Bold, bool Heading)>();
         int offset = 0;

@@ -63,6 +63,14 @@ public class WindowTests
         // A file of no known kind is answered with the reader's error and the file.
         r = await Run(new() { ["cmd"] = "manuscript", ["path"] = File1("notes.xyz", "x") });
         Assert.Equal("type", JsonUtil.S(r, "error"));
+        // A word processor's RTF (spacing, Arabic), one page and eighty, keeps every heading.
+        string page = @"\pard\sb240\sa120\b\fs36 Chapter One\par\pard\sa200\b0\fs22 The keeper climbed the stairs.\par\pard\rtlpar\sa200 \u1608?\u1589?\u1604?\u1578?.\par";
+        foreach (int n in new[] { 1, 80 })
+        {
+            r = await Run(new() { ["cmd"] = "manuscript", ["paths"] = new JsonArray(File1($"story{n}.rtf", @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}" + string.Concat(Enumerable.Repeat(page, n)) + "}")) });
+            string text = JsonUtil.S(JsonUtil.Objs(JsonUtil.Obj(r, "book"), "chapters").First(), "text");
+            Assert.Equal((n, n), (text.Split('\n').Count(l => l == "# Chapter One"), text.Split('\n').Count(l => l == "وصلت.")));
+        }
     }
 
     [Fact]
@@ -146,11 +154,15 @@ public class WindowTests
     [Fact]
     public async Task AProjectIsSavedOpenedAndPackaged()
     {
-        string id = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8), kbab = Path.Combine(Tmp, id + ".kbab");
-        await Run(new() { ["cmd"] = "book.save", ["id"] = id, ["book"] = new JsonObject { ["title"] = "Gull", ["dir"] = Store.BookDir(id) } });
-        Assert.Equal(kbab, JsonUtil.S(await Run(new() { ["cmd"] = "project.save", ["id"] = id, ["name"] = "Gull", ["path"] = kbab }), "path"));
+        string id = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8), kbab = Path.Combine(Tmp, id + ".kbab"), bed = File1("bed.mp3", "ID3");
+        JsonObject book = new() { ["title"] = "Gull", ["dir"] = Store.BookDir(id), ["music"] = new JsonObject { ["path"] = bed } };
+        await Run(new() { ["cmd"] = "book.save", ["id"] = id, ["book"] = book });
+        Assert.Equal(kbab, JsonUtil.S(await Run(new() { ["cmd"] = "project.save", ["id"] = id, ["name"] = "Gull", ["media"] = new JsonArray(bed), ["path"] = kbab }), "path"));
         string opened = JsonUtil.S(await Run(new() { ["cmd"] = "project.open", ["path"] = kbab }), "id");
         Assert.Contains(Store.BookDir(opened), Store.LoadBook(opened));
+        // The music bed lands in the opened book's media folder, and the book's music points at it.
+        string music = Path.Combine(Store.BookDir(opened), "media", "1-bed.mp3");
+        Assert.Equal((true, music), (File.Exists(music), JsonUtil.S(JsonUtil.Obj(JsonUtil.Obj(await Run(new() { ["cmd"] = "book.load", ["id"] = opened }), "book"), "music"), "path")));
         string dir = JsonUtil.S(await Run(new() { ["cmd"] = "project.package", ["id"] = id, ["name"] = "Gull", ["path"] = Tmp }), "dir");
         Assert.True(File.Exists(Path.Combine(dir, "Gull.kbab")) && File.Exists(Path.Combine(dir, "Contents.txt")));
     }
