@@ -201,7 +201,8 @@ internal sealed class MainForm : Form
                 {
                     JsonObject job = (JsonObject)j.DeepClone();
                     job["cmd"] ??= "synth";
-                    job["out"] ??= Path.Combine(Store.Previews, Studio.SafeName(job.S("id")) + ".wav");
+                    // A book's lines are recorded into its own audio folder, where cleaning and the project file find them.
+                    job["out"] ??= Path.Combine(id.Length > 0 ? Path.Combine(Store.BookDir(id), "audio") : Store.Previews, Studio.SafeName(job.S("id")) + ".wav");
                     return job;
                 }).ToList());
                 return Queue(voice);

@@ -4,8 +4,10 @@ namespace SelnoLor.Tests;
 
 /// <summary>Each job's page command through MainForm's router, as an automated run sends it (paths in
 /// the message instead of dialogs).</summary>
-public class WindowTests
+public class WindowTests : IClassFixture<Mirror>
 {
+    private readonly Mirror _m;
+    public WindowTests(Mirror m) { _m = m; }
     private static readonly string Tmp = Path.Combine(Path.GetTempPath(), "kb-window-" + Guid.NewGuid().ToString("N"));
     private static readonly string Piece = "wt-" + Guid.NewGuid().ToString("N");
     private static readonly MainForm Form = Make();
@@ -104,6 +106,15 @@ public class WindowTests
         one["ids"] = new JsonArray("n1");
         Assert.True(JsonUtil.D(await Run(one), "pending") <= 1);
         Assert.Equal(0, JsonUtil.D(await Run(Cmd("narrate.cancel")), "pending"));
+        // A line narrated for a book is recorded into that book's audio folder.
+        VoiceEngine.Fast.ConfigureFast(_m.Fast, _m.FastAr);
+        string book = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        lines["id"] = book;
+        JsonObject said = Job("n3");
+        said["sid"] = 0;
+        lines["jobs"] = new JsonArray(said);
+        await Run(lines);
+        Assert.True(Until(() => File.Exists(Path.Combine(Store.BookDir(book), "audio", "n3.wav")), 60));
     }
 
     [Fact]
