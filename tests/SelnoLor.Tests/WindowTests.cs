@@ -94,7 +94,7 @@ public class WindowTests : IClassFixture<Mirror>
     public async Task NarrationIsQueuedPausedResumedAndCancelled()
     {
         JsonObject Cmd(string cmd) => new() { ["cmd"] = cmd, ["engine"] = "fast" };
-        JsonObject Job(string id) => new() { ["id"] = id, ["text"] = "Hello.", ["engine"] = "fast" };
+        JsonObject Job(string id) => new() { ["id"] = id, ["text"] = "Hello.", ["engine"] = "fast", ["sid"] = 0 };
         await Run(Cmd("narrate.cancel"));
         // Paused first, so neither line starts whether or not an engine runs.
         Assert.True(JsonUtil.B(await Run(Cmd("narrate.pause")), "paused"));
@@ -110,9 +110,7 @@ public class WindowTests : IClassFixture<Mirror>
         VoiceEngine.Fast.ConfigureFast(_m.Fast, _m.FastAr);
         string book = "wt" + Guid.NewGuid().ToString("N").Substring(0, 8);
         lines["id"] = book;
-        JsonObject said = Job("n3");
-        said["sid"] = 0;
-        lines["jobs"] = new JsonArray(said);
+        lines["jobs"] = new JsonArray(Job("n3"));
         await Run(lines);
         Assert.True(Until(() => File.Exists(Path.Combine(Store.BookDir(book), "audio", "n3.wav")), 60));
     }
