@@ -197,12 +197,13 @@ internal sealed class MainForm : Form
             case "voice.make": return await MakeVoice(m);
 
             case "narrate":
+                // A book's lines are recorded into its own audio folder, where cleaning and the project file find them.
+                string recorded = id.Length > 0 ? Path.Combine(Store.BookDir(id), "audio") : Store.Previews;
                 voice.Enqueue(m.Objs("jobs").Select(j =>
                 {
                     JsonObject job = (JsonObject)j.DeepClone();
                     job["cmd"] ??= "synth";
-                    // A book's lines are recorded into its own audio folder, where cleaning and the project file find them.
-                    job["out"] ??= Path.Combine(id.Length > 0 ? Path.Combine(Store.BookDir(id), "audio") : Store.Previews, Studio.SafeName(job.S("id")) + ".wav");
+                    job["out"] ??= Path.Combine(recorded, Studio.SafeName(job.S("id")) + ".wav");
                     return job;
                 }).ToList());
                 return Queue(voice);
