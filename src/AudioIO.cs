@@ -107,7 +107,8 @@ namespace SelnoLor
                     }
                     else if (id == "data")
                     {
-                        if (ch <= 0 || (fmt != 1 && fmt != 3)) return null;
+                        // Float is read at 32 bits only; 64-bit float goes to Media Foundation.
+                        if (ch <= 0 || (fmt != 1 && fmt != 3) || (fmt == 3 && bits != 32)) return null;
                         // A size of 0, a negative size (0xFFFFFFFF read as int) or one running
                         // past EOF means "rest of file", as streaming writers leave it.
                         if (sz <= 0 || br.BaseStream.Position + sz > br.BaseStream.Length)

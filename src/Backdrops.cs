@@ -320,10 +320,10 @@ internal static class Backdrops
                     double lx = rl.Next() * w;
                     double rise = (16 + rl.Next() * 26) * U;                 // px/s upward
                     double size = (14 + rl.Next() * rl.Next() * 40) * U;     // bodies cluster small: depth
-                    double span = h + size * 4;
-                    // Lanterns wrap over h + 4*size and are offset by -2*size, so each body plus
-                    // its glow is off-screen at the wrap.
-                    float ly = (float)((rl.Next() * span + T * rise) % span - size * 2);
+                    double span = h + size * 6.4;
+                    // Lanterns wrap over h + 6.4*size and are offset by -3.2*size, so each body plus
+                    // its glow (radius 3.2*size) is off-screen at the wrap.
+                    float ly = (float)((rl.Next() * span + T * rise) % span - size * 3.2);
                     float lxc = (float)(lx + 14 * U * Math.Sin(T * 0.5 + lx)); // gentle sway
                     double glow = 0.85 + 0.15 * Math.Sin(T * 2.3 + lx);
                     float br = (float)size;
@@ -342,13 +342,14 @@ internal static class Backdrops
                 float cell = b / 6f, phase = T * 0.05f;
                 using (var gp = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 2 * U, Color = With(theme.C, 0.22) })
                 {
-                    // The shift wraps at one cell, so the grid looks the same when it resets. The
-                    // loops start one cell early to cover that offset.
+                    // The shift wraps at one cell, so the grid looks the same when it resets; the
+                    // slower vertical drift wraps at a cell of its own. The loops start one cell
+                    // early to cover that offset.
                     float shift = T * 8f * U % cell;
                     for (float y = -cell; y < h + cell; y += cell)
                         for (float x = -cell; x < w + cell; x += cell)
                         {
-                            float px = x + shift, py = y + shift * 0.5f;
+                            float px = x + shift, py = y + T * 4f * U % cell;
                             // Two squares rotated 45° apart form an eight-point star at every
                             // cell.
                             foreach (float rot in new[] { phase, phase + MathF.PI / 4 })
@@ -419,15 +420,15 @@ internal static class Backdrops
                 {
                     float speed = (3 + 5f * row) * U;
                     float off = (T * speed) % w;
-                    // Buildings are laid out over -w..2w and then shifted by off, which is less
-                    // than w, so the visible width stays covered. The rsk draws run in a fixed
-                    // order, so the layout repeats every frame.
-                    for (float bx = -w; bx < w * 2; )
+                    // Buildings are laid out over 0..w, each drawn where it stands and again one
+                    // width to its right, and then shifted by off, which is less than w: the
+                    // visible width stays covered and the row is the same when off wraps. The rsk
+                    // draws run in a fixed order, so the layout repeats every frame.
+                    for (float bx = 0; bx < w; )
                     {
                         float bw2 = (float)((40 + rsk.Next() * 90) * U), bh = (float)(h * (0.15 + rsk.Next() * (0.35 - 0.12 * row)));
-                        float x = bx - off;
                         // Off-screen buildings still consume their random draws but are not drawn.
-                        if (x + bw2 > 0 && x < w)
+                        foreach (float x in new[] { bx - off, bx - off + w }.Where(x => x + bw2 > 0 && x < w))
                         {
                             Fill(With(Rgb(0.02, 0.02, 0.04), 0.7 + 0.25 * row));
                             c.DrawRect(x, 0, bw2, bh, p);

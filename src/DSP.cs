@@ -301,7 +301,9 @@ internal static class DSP
         // The queue stays monotonic, because each new value removes larger ones at the back. Its
         // front is the minimum want over [i, i + lookahead].
         var env = new LinkedList<(int Index, float Value)>();
-        for (int i = 0; i < x.Length; i++)
+        // Starting lookahead samples early fills the queue with the first window, so a peak in
+        // the first 5 ms is seen ahead too.
+        for (int i = -lookahead; i < x.Length; i++)
         {
             int j = i + lookahead;
             if (j < x.Length)
@@ -310,6 +312,7 @@ internal static class DSP
                 env.AddLast((j, want[j]));
             }
             while (env.Count > 0 && env.First!.Value.Index < i) env.RemoveFirst();
+            if (i < 0) continue;
             // segment[i] is the smallest gain any sample in the coming window needs, so the gain
             // starts falling before a peak arrives.
             segment[i] = Math.Min(want[i], env.Count > 0 ? env.First!.Value.Value : 1f);

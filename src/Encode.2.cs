@@ -173,6 +173,11 @@ internal static class FlacWriter
         // Samples are clamped and scaled to the signed 24-bit range, so 1.0 maps to 8388607.
         var s = x.Select(v => (int)Math.Round(Math.Clamp(v, -1f, 1f) * 8388607f)).ToArray();
 
+        // Only these rates have a frame-header code; every other rate is rejected here, before the
+        // file is created, so an existing file at path is left as it was.
+        int ri = sr switch { 44100 => 9, 48000 => 10, 32000 => 8, 24000 => 7, 22050 => 6, 16000 => 5, 96000 => 11, _ => 0 };
+        if (ri == 0) throw new IOException("flac rate");
+
         using var fs = new FileStream(path, FileMode.Create, FileAccess.Write);
         fs.Write(System.Text.Encoding.ASCII.GetBytes("fLaC"));
 
@@ -186,11 +191,6 @@ internal static class FlacWriter
         b.Put((ulong)s.Length, 36);         // total samples
         b.Put(0, 64); b.Put(0, 64);         // MD5: unknown, 128 bits
         fs.Write(b.Bytes());
-
-        // Only these rates have a frame-header code; every other rate is rejected here, after the
-        // STREAMINFO block is already written.
-        int ri = sr switch { 44100 => 9, 48000 => 10, 32000 => 8, 24000 => 7, 22050 => 6, 16000 => 5, 96000 => 11, _ => 0 };
-        if (ri == 0) throw new IOException("flac rate");
 
         int fnum = 0;
         for (int start = 0; start < s.Length; start += Block)

@@ -26,6 +26,7 @@ internal sealed class Engines {
   readonly List<string> _order = new();
   readonly List<string> _queue = new();
   CancellationTokenSource? _cts;
+  Task? _loop;
   string? _currentId;
   internal string State = "idle";
   DateTime _startedAt = DateTime.UtcNow;
@@ -172,22 +173,23 @@ internal sealed class Engines {
     // now.
     _startedBytes = g != null ? Have(IdsIn(g)) : 0;
     var ct = _cts.Token;
-    _ = Task.Run(() => LoopAsync(ct));
+    _loop = Task.Run(() => LoopAsync(ct));
   }
 
   internal void Cancel() {
     var was = CurrentGroup;
-    lock (_queue) _queue.Clear();
-    _cts?.Cancel();
+    // The cancelled loop lets go of _cts here, so a Start right after this begins a new loop
+    // instead of queueing for one that is ending.
+    lock (_queue) { _queue.Clear(); _cts?.Cancel(); _cts = null; }
     State = "idle";
     Send(was, "cancelled");
   }
 
   // Uninstall: free the space, and if the loop is mid-group, stop it first.
   internal void Remove(string group) {
-    // The running group is stopped first, so the loop doesn't hold the partial open while it's
-    // being deleted.
-    if (CurrentGroup == group) Cancel();
+    // The running group is stopped first, and its loop waited for, so the loop doesn't hold the
+    // partial open while it's being deleted.
+    if (CurrentGroup == group) { Cancel(); _loop?.Wait(); }
     lock (_queue) _queue.RemoveAll(i => _specs[i].Group == group);
     foreach (var id in IdsIn(group)) {
       var s = _specs[id];
@@ -206,7 +208,9 @@ internal sealed class Engines {
     int attempts = 0;
     try {
       while (!ct.IsCancellationRequested) {
-        string? id; lock (_queue) id = _queue.FirstOrDefault();
+        // An empty queue ends the loop under the same lock Start queues under, so a piece queued
+        // after this starts a new loop.
+        string? id; lock (_queue) if ((id = _queue.FirstOrDefault()) == null) _cts = null;
         if (id == null) break;
         var g = _specs[id];
         // The last group is finished — say so before its successor reports to the same bar.
@@ -297,8 +301,8 @@ internal sealed class Engines {
     } catch (OperationCanceledException) {
     } finally {
       _currentId = null;
-      // Clearing _cts lets the next Start launch a new loop.
-      _cts = null;
+      // Clearing _cts lets the next Start launch a new loop; one that a newer loop holds stays.
+      lock (_queue) if (_cts?.Token == ct) _cts = null;
     }
   }
 

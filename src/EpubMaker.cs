@@ -143,8 +143,11 @@ sealed class EpubMaker {
 							// built with Xid, the same way the text spans are, so the two match.
 							overlays.Add($"<par id=\"p{++par}\"><text src=\"../text/ch{cid}.xhtml#{Xid(id)}\"/><audio src=\"../audio/{audioFile}\" clipBegin=\"{Clock(st)}\" clipEnd=\"{Clock(Math.Max(st + .2, en))}\"/></par>");
 						}
-						total += cdur;
-						mediaMeta.Add($"<meta property=\"media:duration\" refines=\"#smil{cid}\">{Clock(cdur)}</meta>");
+						// Only audio that an overlay plays counts toward the book's duration.
+						if (overlays.Count > 0) {
+							total += cdur;
+							mediaMeta.Add($"<meta property=\"media:duration\" refines=\"#smil{cid}\">{Clock(cdur)}</meta>");
+						}
 					}
 				}
 
@@ -174,8 +177,9 @@ sealed class EpubMaker {
 						$"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<smil xmlns=\"http://www.w3.org/ns/SMIL\" xmlns:epub=\"http://www.idpf.org/2007/ops\" version=\"3.0\">\n<body><seq id=\"seq{cid}\" epub:textref=\"../text/ch{cid}.xhtml\" epub:type=\"chapter\">\n{string.Join("\n", overlays)}\n</seq></body></smil>", utf8);
 					manifest.Add($"<item id=\"ch{cid}\" href=\"text/ch{cid}.xhtml\" media-type=\"application/xhtml+xml\" media-overlay=\"smil{cid}\"/>");
 					manifest.Add($"<item id=\"smil{cid}\" href=\"smil/ch{cid}.smil\" media-type=\"application/smil+xml\"/>");
-					manifest.Add($"<item id=\"aud{cid}\" href=\"audio/{audioFile}\" media-type=\"audio/mp4\"/>");
 				} else manifest.Add($"<item id=\"ch{cid}\" href=\"text/ch{cid}.xhtml\" media-type=\"application/xhtml+xml\"/>");
+				// Every audio file in the zip is declared, with or without an overlay that plays it.
+				if (audioFile.Length > 0) manifest.Add($"<item id=\"aud{cid}\" href=\"audio/{audioFile}\" media-type=\"audio/mp4\"/>");
 				spine.Add("<itemref idref=\"ch" + cid + "\"/>");
 				navLinks.Add($"<li><a href=\"text/ch{cid}.xhtml\">{X(cname)}</a></li>");
 			}

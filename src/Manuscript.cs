@@ -259,14 +259,19 @@ internal static class Manuscript {
       }
     }
     var paras = new List<(string Text, double Size, bool Bold, bool Heading)>();
-    foreach (var p in document.Descendants(w + "p")) {
+    // Word writes each text box twice, as drawing and as a fallback picture for older readers; the
+    // fallback's copy is left out.
+    XNamespace mc = "http://schemas.openxmlformats.org/markup-compatibility/2006";
+    foreach (var p in document.Descendants(w + "p").Where(p => !p.Ancestors(mc + "Fallback").Any())) {
       string styleId = (string?)p.Element(w + "pPr")?.Element(w + "pStyle")?.Attribute(w + "val") ?? "";
       var sb = new StringBuilder();
       // A paragraph's size is the largest of its text-bearing runs. Runs holding only whitespace
       // or breaks are ignored.
       double styleSz = styleSize.TryGetValue(styleId, out double pts) ? pts : defaultSize, size = 0;
       bool bold = false;
-      foreach (var r in p.Descendants(w + "r")) {
+      // A text box's paragraphs sit inside a run of this one and are read as paragraphs of their
+      // own, so only the runs whose nearest paragraph is this one count here.
+      foreach (var r in p.Descendants(w + "r").Where(r => r.Ancestors(w + "p").First() == p)) {
         bool hasText = false;
         foreach (var el in r.Elements()) {
           if (el.Name == w + "t") { sb.Append(el.Value); hasText |= el.Value.Trim().Length > 0; }
@@ -429,7 +434,7 @@ internal static class Manuscript {
       var mm = Regex.Match(opf, pattern);
       return mm.Success ? Scan.Decode(Regex.Replace(mm.Value, "<[^>]+>", "")).Trim() : null;
     }
-    var title = Meta("<dc:title[^>]*>[^<]*</dc:title>") ?? fallbackTitle;
+    var title = Meta("<dc:title[^>]*>[^<]*</dc:title>") is { Length: > 0 } t ? t : fallbackTitle;
     var author = Meta("<dc:creator[^>]*>[^<]*</dc:creator>") ?? "";
     var manifest = new Dictionary<string, string>();
     foreach (Match it in Regex.Matches(opf, "<item\\b[^>]*>")) {

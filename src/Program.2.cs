@@ -573,7 +573,7 @@ internal static class Program
                 Log($"  still {design} {size}: {VideoMaker.Shared.Still(opts, Path.Combine(tmp, "still-" + design + ".jpg"))}");
             }
             // Each encoder mode runs in a child process, so a crash in the encoder cannot end the
-            // self-test; an unfinished child after two minutes shows as exit -1.
+            // self-test; an unfinished child after two minutes shows as exit -1 and is ended.
             foreach (string mode in new[] { "sw-av", "sw-v", "sw-a", "hw-av" })
             {
                 using Process p = Process.Start(new ProcessStartInfo(Environment.ProcessPath, "--videotest \"" + tmp + "\" " + mode) { UseShellExecute = false });
@@ -581,6 +581,7 @@ internal static class Program
                 string report = Path.Combine(tmp, "videotest-" + mode + ".txt");
                 string result = File.Exists(report) ? File.ReadAllText(report).Replace("\r\n", " / ") : "";
                 Log($"  encoder check {mode}: exit {(p.HasExited ? p.ExitCode : -1)}: {result}");
+                if (!p.HasExited) p.Kill();
             }
             List<JsonObject> vev = new();
             Action<JsonObject> vb = VideoMaker.Shared.OnEvent;

@@ -113,6 +113,8 @@ internal static class Project
             var wav = Path.Combine(vd, "sample.wav"); if (!File.Exists(wav)) continue;
             var d = Path.Combine(dir, "Voice samples"); Directory.CreateDirectory(d);
             var to = Path.Combine(d, Studio.SafeName(app.Length == 0 ? uuid : app) + ".wav");
+            // Two voices with one name keep both samples: the second becomes "name 2.wav".
+            for (int n = 2; File.Exists(to); n++) to = Path.Combine(d, Studio.SafeName(app.Length == 0 ? uuid : app) + " " + n + ".wav");
             try { File.Copy(wav, to, true); list.Add("Voice: Voice samples\\" + Path.GetFileName(to)); } catch (Exception) { }
         }
         var kbab = Path.Combine(dir, Studio.SafeName(name) + ".kbab");
@@ -168,10 +170,11 @@ internal static class Project
                 foreach (var vd in Directory.GetDirectories(vsrc))
                 {
                     var to = Path.Combine(Store.MyVoices, Path.GetFileName(vd));
-                    // A voice already in My Voices is left as it is, and a failed move is ignored.
+                    // A voice already in My Voices is left as it is, MoveDir copies across
+                    // volumes, and a failed move is ignored.
                     if (!Directory.Exists(to))
                     {
-                        try { Directory.Move(vd, to); } catch (Exception) { }
+                        try { MoveDir(vd, to); } catch (Exception) { }
                     }
                 }
             }
@@ -194,6 +197,12 @@ internal static class Project
                     json = json.Replace(JsonEsc(origPath), JsonEsc(to));        // remap every reference
                 }
             }
+            // what is left in the package's media folder travelled inside the book folder (the
+            // media of an earlier open) → back into the book's media folder
+            var rest = Path.Combine(tmp, "media");
+            if (Directory.Exists(rest))
+                foreach (var f in Directory.GetFiles(rest))
+                    File.Move(f, Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "media")).FullName, Path.GetFileName(f)));
             // where it used to live (portability for anything not in the map)
             var oldDir = JsonUtil.S(info, "bookDir");
             // Runs after the per-file remap, so references to files inside the old book folder

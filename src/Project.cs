@@ -164,6 +164,9 @@ internal static class Project
             var d = Path.Combine(dir, vsub);
             Directory.CreateDirectory(d);
             var to = Path.Combine(d, Studio.SafeName(n.Length == 0 ? v : n) + ".wav");
+            // Two voices with one name keep both samples: the second becomes "name 2.wav".
+            for (var k = 2; File.Exists(to); k++)
+                to = Path.Combine(d, Studio.SafeName(n.Length == 0 ? v : n) + $" {k}.wav");
             try { File.Copy(wav, to, true);
                 lines.Add($"{L.T("Voice")}: {vsub}\\{Path.GetFileName(to)}"); }
             catch (Exception) { }
@@ -232,10 +235,11 @@ internal static class Project
                 foreach (var d in Directory.GetDirectories(vs))
                 {
                     // An existing voice folder with the same name is kept, and the packaged copy
-                    // is dropped. A failed move is ignored and the voice is simply not installed.
+                    // is dropped. MoveDir copies across volumes; a failed move is ignored and the
+                    // voice is simply not installed.
                     var dest = Path.Combine(Store.MyVoices, Path.GetFileName(d));
                     if (!Directory.Exists(dest))
-                        try { Directory.Move(d, dest); } catch (Exception) { }
+                        try { MoveDir(d, dest); } catch (Exception) { }
                 }
 
             // Media re-links to the extracted copies in the book folder.
@@ -259,6 +263,12 @@ internal static class Project
                     json = json.Replace(JsonEsc(abs), JsonEsc(dest));
                 }
             }
+            // What is left in the package's media folder travelled inside the book folder (the
+            // media of an earlier open), so it goes back into the book's media folder.
+            var rest = Path.Combine(tmp, "media");
+            if (Directory.Exists(rest))
+                foreach (var f in Directory.GetFiles(rest))
+                    File.Move(f, Path.Combine(Directory.CreateDirectory(Path.Combine(target, "media")).FullName, Path.GetFileName(f)));
             var src = JsonUtil.S(man, "bookDir");
             // This runs after the media swaps. An outside media path can share leading characters
             // with bookDir (C:\b\x and C:\b\x2\song.wav), and replacing bookDir first would change

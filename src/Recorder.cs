@@ -19,7 +19,7 @@ internal sealed class Recorder
         if (WaveInEvent.DeviceCount == 0) return false;
         try
         {
-            _path = Path.Combine(Path.GetTempPath(), $"kbab-record-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.wav");
+            _path = Path.Combine(Path.GetTempPath(), $"kbab-record-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.wav");
             _in = new WaveInEvent { WaveFormat = new WaveFormat(48000, 16, 1), BufferMilliseconds = 50 };
             _w = new WaveFileWriter(_path, _in.WaveFormat);
             _frames = 0;

@@ -22,9 +22,9 @@ internal static class Shell
         foreach (var grp in files.GroupBy(f => Path.GetDirectoryName(f) ?? ""))
         {
             var dir = ILCreateFromPathW(grp.Key);
-            var items = grp.Select(ILCreateFromPathW).ToArray();
-            // A file whose ID list could not be made stays in the array as zero, and an unresolved
-            // folder skips the call entirely.
+            var items = grp.Select(ILCreateFromPathW).Where(i => i != nint.Zero).ToArray();
+            // A file whose ID list could not be made is left out, so the others are still
+            // selected, and an unresolved folder skips the call entirely.
             try { if (dir != nint.Zero) SHOpenFolderAndSelectItems(dir, (uint)items.Length, items, 0); }
             finally
             {

@@ -287,6 +287,9 @@ internal static class Images
                 case SkiaSharp.SKEncodedOrigin.LeftBottom: c.Translate(0, dst.Height); c.RotateDegrees(270); break;
                 case SkiaSharp.SKEncodedOrigin.TopRight: c.Scale(-1, 1, dst.Width / 2f, 0); break;
                 case SkiaSharp.SKEncodedOrigin.BottomLeft: c.Scale(1, -1, 0, dst.Height / 2f); break;
+                // Transposed and transverse: the RightTop and LeftBottom turns, then a mirror.
+                case SkiaSharp.SKEncodedOrigin.LeftTop: c.Scale(-1, 1, dst.Width / 2f, 0); c.Translate(dst.Width, 0); c.RotateDegrees(90); break;
+                case SkiaSharp.SKEncodedOrigin.RightBottom: c.Scale(-1, 1, dst.Width / 2f, 0); c.Translate(0, dst.Height); c.RotateDegrees(270); break;
             }
             c.DrawBitmap(b, 0, 0);
         }

@@ -120,8 +120,10 @@ internal sealed partial class Studio
             // chapter.
             if (stop()) return ([], []);
             float[] x;
+            // A passage that can't be read fails the whole render, naming the file, rather than
+            // leaving its narration out of a book that reports done.
             try { x = AudioIO.Read(it.Path, rate); }
-            catch (Exception) { slots.Add(parts.Count); continue; }
+            catch (Exception e) { throw new IOException(Path.GetFileName(it.Path) + ": " + e.Message, e); }
             if (it.Tidy) x = DSP.Tidy(x, rate, !it.KeepGaps);   // mouth noises before anything else
             if (Math.Abs(it.GainDB) > 0.05) DSP.Gain(x, it.GainDB);
             // Room is always 0 per item. Room applies only through the chapter-level tone.
@@ -145,8 +147,7 @@ internal sealed partial class Studio
             else { slots.Add(parts.Count); parts.AddRange(x); parts.AddRange(new float[pad]); }
             gap = pad;
         }
-        // No items, or every item unreadable: an empty pair. Callers treat empty audio as nothing
-        // to add.
+        // No items: an empty pair. Callers treat empty audio as nothing to add.
         if (parts.Count == 0) return ([], []);
         // The whole chapter is mastered at the output rate.
         const double vr = 44100;

@@ -92,6 +92,10 @@ public class AudioTests
         Assert.Equal(0, JsonUtil.D(ch[0], "start_time"), 3);
         Assert.Equal(first, JsonUtil.D(ch[1], "start_time"), 2);
         Assert.Equal(JsonUtil.D(done, "seconds"), Seconds(m4b), 0.1);
+        // A passage that can't be read fails the export instead of leaving its narration out.
+        job["chapters"]![1]!["items"]![0]!["path"] = Path.Combine(Dir, "gone.wav");
+        var failed = Run(s => s.Export(job, Path.Combine(Dir, "gone.m4b")));
+        Assert.Equal(("error", true), (JsonUtil.S(failed, "state"), JsonUtil.S(failed, "error").StartsWith("gone.wav")));
     }
 
     [Theory]
@@ -137,7 +141,8 @@ public class AudioTests
     [Theory]
     [InlineData("-c:a libmp3lame", "mp3")]
     [InlineData("-c:a aac", "m4a")]
-    public void MusicInMp3OrM4aIsMixedIntoThePreview(string codec, string ext)
+    [InlineData("-c:a pcm_f64le", "wav")]
+    public void MusicInMp3M4aOrFloatWavIsMixedIntoThePreview(string codec, string ext)
     {
         string music = Ff("music." + ext, $"-f lavfi -i sine=f=1000:d=8 -ac 2 {codec}");
         string wav = Path.Combine(Dir, "listen-" + ext + ".wav");
@@ -168,6 +173,11 @@ public class AudioTests
         using var z = ZipFile.OpenRead(epub);
         var audio = z.Entries.Where(e => e.FullName.EndsWith(".m4a")).ToList();
         Assert.Equal(2, audio.Count);
+        // Its chapters have no line ids, so no overlays: the audio is still declared, and nothing
+        // refines an overlay the manifest lacks.
+        string opf = new StreamReader(z.GetEntry("OEBPS/package.opf")!.Open()).ReadToEnd();
+        Assert.All(audio, a => Assert.Contains($"href=\"audio/{a.Name}\"", opf));
+        Assert.DoesNotContain("refines=\"#smil", opf);
         string m4a = Path.Combine(Dir, "epub-ch.m4a");
         audio[0].ExtractToFile(m4a, true);
         Assert.InRange(Seconds(m4a), 3, 10);

@@ -49,9 +49,12 @@ public class ScanTests : IDisposable
     public void WordProcessorFilesMarkTheirHeadings()
     {
         const string w = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"";
+        // A text box as Word anchors it in a run: as a drawing, and again as a fallback picture.
+        const string box = "<w:txbxContent><w:p><w:r><w:t>Lamp room</w:t></w:r></w:p></w:txbxContent>";
         string docx = Zip("draft.docx",
-            ("word/document.xml", $"<w:document {w}><w:body><w:p><w:pPr><w:pStyle w:val=\"Heading1\"/></w:pPr><w:r><w:t>Chapter One</w:t></w:r></w:p>"
-                + "<w:p><w:r><w:t>The keeper climbed the stairs.</w:t></w:r></w:p></w:body></w:document>"),
+            ("word/document.xml", $"<w:document {w} xmlns:mc=\"http://schemas.openxmlformats.org/markup-compatibility/2006\"><w:body><w:p><w:pPr><w:pStyle w:val=\"Heading1\"/></w:pPr><w:r><w:t>Chapter One</w:t></w:r></w:p>"
+                + $"<w:p><w:r><w:t>The keeper climbed the stairs.</w:t></w:r><w:r><mc:AlternateContent><mc:Choice Requires=\"wps\"><w:drawing>{box}</w:drawing></mc:Choice>"
+                + $"<mc:Fallback><w:pict>{box}</w:pict></mc:Fallback></mc:AlternateContent></w:r></w:p></w:body></w:document>"),
             ("word/styles.xml", $"<w:styles {w}><w:style w:styleId=\"Heading1\"><w:name w:val=\"heading 1\"/></w:style></w:styles>"),
             ("docProps/core.xml", "<cp:coreProperties xmlns:cp=\"http://schemas.openxmlformats.org/package/2006/metadata/core-properties\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>The Keeper</dc:title><dc:creator>A. Writer</dc:creator></cp:coreProperties>"));
         string odt = Zip("draft.odt", ("content.xml", "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text>"
@@ -63,7 +66,7 @@ public class ScanTests : IDisposable
 
         JsonObject book = Manuscript.Read(docx);
         Assert.Equal(("The Keeper", "A. Writer"), (JsonUtil.S(book, "title"), JsonUtil.S(book, "author")));
-        Assert.Equal("# Chapter One\nThe keeper climbed the stairs.", Text(book));
+        Assert.Equal("# Chapter One\nThe keeper climbed the stairs.\nLamp room", Text(book));
         Assert.Equal("# Chapter One\nThe keeper climbed the stairs.", Text(Manuscript.Read(odt)));
         Assert.Equal("# Chapter One\nThe keeper climbed the stairs.\nThen the storm arrived.", Text(Manuscript.Read(rtf)).Trim());
         Assert.Equal("Chapter One\nThe keeper climbed the stairs.", Text(Manuscript.Read(doc)));

@@ -81,6 +81,19 @@ public class VideoTests
             using SKBitmap b = SKBitmap.Decode(Convert.FromBase64String(url.Substring(url.IndexOf(',') + 1)));
             Assert.Equal((256, 144), (b.Width, b.Height));
         }
+        // A design's drift wraps without a jump: frames 20 ms apart across the wrap (22.5 s for the
+        // geometric grid, 135 s for the near skyline row at this size) differ only a little.
+        foreach ((string design, double wrap) in new[] { ("geometric", 22.5), ("skyline", 135.0) })
+        {
+            byte[] Frame(double t)
+            {
+                using SKBitmap bmp = new(640, 360);
+                using (SKCanvas c = new(bmp)) Backdrops.Draw(design, Backdrops.Themes["midnight"], c, 640, 360, t, 0, null);
+                return bmp.Bytes;
+            }
+            byte[] before = Frame(wrap - 0.01), after = Frame(wrap + 0.01);
+            Assert.InRange(before.Zip(after, (x, y) => Math.Abs(x - y)).Average(), 0, 0.5);
+        }
     }
 
     [Fact]

@@ -174,10 +174,8 @@ public class VoicesTests : IClassFixture<Mirror>
                 try { using FileStream f = new(partial, FileMode.Open, FileAccess.Write, FileShare.None); f.SetLength(4096 + 1000); return true; }
                 catch (IOException) { return false; }
             });
-            // Start again once the cancelled loop has let go; a start it still saw only queues.
-            int seen;
-            do { Thread.Sleep(200); lock (ev) seen = ev.Count; e.Start("voice"); }
-            while (Any(ev, x => ev.IndexOf(x) >= seen && JsonUtil.S(x, "state") == "queued"));
+            // One start after the cancel carries on from the whole parts.
+            e.Start("voice");
             Until(() => e.GroupInstalled("voice"));
             string[] asked = _m.Asked.ToArray();
             // Every part once, the interrupted one again; the whole part before it is kept.

@@ -172,6 +172,12 @@ public class WindowTests : IClassFixture<Mirror>
         // The music bed lands in the opened book's media folder, and the book's music points at it.
         string music = Path.Combine(Store.BookDir(opened), "media", "1-bed.mp3");
         Assert.Equal((true, music), (File.Exists(music), JsonUtil.S(JsonUtil.Obj(JsonUtil.Obj(await Run(new() { ["cmd"] = "book.load", ["id"] = opened }), "book"), "music"), "path")));
+        // Saved and opened again, the opened book's music travels inside its folder and lands again.
+        string kbab2 = Path.Combine(Tmp, opened + ".kbab");
+        await Run(new() { ["cmd"] = "project.save", ["id"] = opened, ["name"] = "Gull", ["media"] = new JsonArray(music), ["path"] = kbab2 });
+        string again = JsonUtil.S(await Run(new() { ["cmd"] = "project.open", ["path"] = kbab2 }), "id");
+        string music2 = Path.Combine(Store.BookDir(again), "media", "1-bed.mp3");
+        Assert.Equal((true, music2), (File.Exists(music2), JsonUtil.S(JsonUtil.Obj(JsonUtil.Obj(await Run(new() { ["cmd"] = "book.load", ["id"] = again }), "book"), "music"), "path")));
         string dir = JsonUtil.S(await Run(new() { ["cmd"] = "project.package", ["id"] = id, ["name"] = "Gull", ["path"] = Tmp }), "dir");
         Assert.True(File.Exists(Path.Combine(dir, "Gull.kbab")) && File.Exists(Path.Combine(dir, "Contents.txt")));
     }
