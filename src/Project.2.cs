@@ -201,8 +201,10 @@ internal static class Project
             // media of an earlier open) → back into the book's media folder
             var rest = Path.Combine(tmp, "media");
             if (Directory.Exists(rest))
-                foreach (var f in Directory.GetFiles(rest))
-                    File.Move(f, Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "media")).FullName, Path.GetFileName(f)));
+            {
+                var own = Directory.CreateDirectory(Path.Combine(dir, "media")).FullName;
+                foreach (var f in Directory.GetFiles(rest)) File.Move(f, Path.Combine(own, Path.GetFileName(f)));
+            }
             // where it used to live (portability for anything not in the map)
             var oldDir = JsonUtil.S(info, "bookDir");
             // Runs after the per-file remap, so references to files inside the old book folder

@@ -267,8 +267,10 @@ internal static class Project
             // media of an earlier open), so it goes back into the book's media folder.
             var rest = Path.Combine(tmp, "media");
             if (Directory.Exists(rest))
-                foreach (var f in Directory.GetFiles(rest))
-                    File.Move(f, Path.Combine(Directory.CreateDirectory(Path.Combine(target, "media")).FullName, Path.GetFileName(f)));
+            {
+                var own = Directory.CreateDirectory(Path.Combine(target, "media")).FullName;
+                foreach (var f in Directory.GetFiles(rest)) File.Move(f, Path.Combine(own, Path.GetFileName(f)));
+            }
             var src = JsonUtil.S(man, "bookDir");
             // This runs after the media swaps. An outside media path can share leading characters
             // with bookDir (C:\b\x and C:\b\x2\song.wav), and replacing bookDir first would change
