@@ -56,7 +56,7 @@ sealed class EpubMaker {
 			_busy = false;
 			Busy.Set("export", false);
 			if (err != null) Send(new JsonObject { ["event"] = "export", ["state"] = "error", ["error"] = err });
-			else Send(new JsonObject { ["event"] = "export", ["state"] = "done", ["files"] = new JsonArray(outPath), ["ms"] = (long)sw.ElapsedMilliseconds, ["seconds"] = 0 });
+			else Send(new JsonObject { ["event"] = "export", ["state"] = "done", ["files"] = new JsonArray(outPath), ["ms"] = sw.ElapsedMilliseconds, ["seconds"] = 0 });
 		});
 	}
 
@@ -100,7 +100,7 @@ sealed class EpubMaker {
 			float[]? music = null;                                              // read once, chapters can use it
 			// If the music cannot be read, the chapters are made without it. The export does not
 			// fail for this reason.
-			if (s.MusicPath != null) try { music = AudioIO.Read(s.MusicPath, 44100.0); } catch { }
+			if (s.MusicPath != null) try { music = AudioIO.Read(s.MusicPath, Studio.OutRate); } catch { }
 
 			Studio.Shared.ResetCancel();
 
@@ -124,8 +124,8 @@ sealed class EpubMaker {
 					var (audio, starts) = Studio.Shared.ChapterAudioMarked(ch, s, music);
 					if (audio.Length > 0) {
 						audioFile = "ch" + cid + ".m4a";
-						Encode.Aac(audio, 44100.0, Path.Combine(oebps, "audio", audioFile), 96, new List<(string, double)>(), new Encode.Meta());
-						double cdur = audio.Length / 44100.0;
+						Encode.Aac(audio, Studio.OutRate, Path.Combine(oebps, "audio", audioFile), 96, new List<(string, double)>(), new Encode.Meta());
+						double cdur = audio.Length / Studio.OutRate;
 						int par = 0;
 						// Ids and start times are paired by position. Any extra on either side is
 						// dropped, and a null id skips its start time without shifting the ones

@@ -150,30 +150,29 @@ internal sealed partial class Studio
         // No items: an empty pair. Callers treat empty audio as nothing to add.
         if (parts.Count == 0) return ([], []);
         // The whole chapter is mastered at the output rate.
-        const double vr = 44100;
         // Marks are measured before the speed stage and scaled by it afterwards. Example: an item
         // 88200 samples in (2 s) at speed 1.25 with a 700 ms head lands at 0.7 + 1.6 = 2.3 s. The
         // 0.25 floor keeps the division finite for a zero or negative speed.
         var marks = slots.Select(m => s.HeadMs / 1000.0 + m / rate / Math.Max(0.25, s.Speed)).ToList();
-        var chapter = AudioIO.Resample(parts.ToArray(), rate, vr);
-        chapter = DSP.Render(chapter, vr, s.Speed, 0, s.Tone ?? default);
+        var chapter = AudioIO.Resample(parts.ToArray(), rate, OutRate);
+        chapter = DSP.Render(chapter, OutRate, s.Speed, 0, s.Tone ?? default);
         if (bed is { Length: > 0 })
-            chapter = DSP.MixBed(chapter, bed, vr, s.MusicDB, s.DuckDB, s.FadeIn, s.FadeOut);
+            chapter = DSP.MixBed(chapter, bed, OutRate, s.MusicDB, s.DuckDB, s.FadeIn, s.FadeOut);
         // and the ambience rides under the narration too, ducked less than the music
         if (s.AmbPath != null)
         {
-            var amb = CachedBed(s.AmbPath, vr);
+            var amb = CachedBed(s.AmbPath, OutRate);
             if (amb is { Length: > 0 })
-                chapter = DSP.MixBed(chapter, amb, vr, s.AmbDB, -4, s.AmbFadeIn, s.AmbFadeOut);
+                chapter = DSP.MixBed(chapter, amb, OutRate, s.AmbDB, -4, s.AmbFadeIn, s.AmbFadeOut);
         }
-        var lu = DSP.Loudness(chapter, vr);
+        var lu = DSP.Loudness(chapter, OutRate);
         // Near-silent output (−69 or lower) is not gained up to the target. Otherwise: target −19
         // and measured −25 give +6 dB.
         if (lu > -69) DSP.Gain(chapter, s.Loudness - lu);
         // Limiting comes after the loudness gain, so that gain can't push peaks past the ceiling.
-        DSP.Limit(chapter, vr, s.Ceiling);
-        int head = (int)(s.HeadMs / 1000.0 * vr);
-        int tail = (int)(s.TailMs / 1000.0 * vr);
+        DSP.Limit(chapter, OutRate, s.Ceiling);
+        int head = (int)(s.HeadMs / 1000.0 * OutRate);
+        int tail = (int)(s.TailMs / 1000.0 * OutRate);
         // Head and tail silence are added after leveling, so they don't lower the measured
         // loudness. The marks already include HeadMs.
         var padded = new float[head + chapter.Length + tail];
@@ -188,7 +187,7 @@ internal sealed partial class Studio
     private static float[]? Bed(Settings s)
     {
         if (s.MusicPath == null) return null;
-        try { return AudioIO.Read(s.MusicPath, 44100); } catch (Exception) { return null; }
+        try { return AudioIO.Read(s.MusicPath, OutRate); } catch (Exception) { return null; }
     }
 
     /// <summary>Request counters. Every preview and export takes a number; Cancel
@@ -237,7 +236,7 @@ internal sealed partial class Studio
                         if (stop()) break;
                         // The chapter start is the sample count before this chapter's audio is
                         // added.
-                        double at = all.Count / 44100.0;
+                        double at = all.Count / OutRate;
                         starts.Add(at);
                         var (au, pm) = ChapterAudioMarked(c, s, bed, stop);
                         // item marks come from the chapter render, offset by where the chapter starts
@@ -245,7 +244,7 @@ internal sealed partial class Studio
                         all.AddRange(au);
                     }
                     if (!stop() && all.Count > 0)
-                    { AudioIO.WriteWav(all.ToArray(), 44100, path, 16); ok = true; }
+                    { AudioIO.WriteWav(all.ToArray(), OutRate, path, 16); ok = true; }
                 }
                 catch (Exception) { ok = false; }
                 // Re-read: a newer request may have arrived while this one was being written.
@@ -254,7 +253,7 @@ internal sealed partial class Studio
                 {
                     ["event"] = "preview", ["state"] = ok ? "done" : cancelled ? "cancelled" : "error",
                     ["token"] = token, ["path"] = path,
-                    ["seconds"] = all.Count / 44100.0, ["starts"] = starts, ["marks"] = marks,
+                    ["seconds"] = all.Count / OutRate, ["starts"] = starts, ["marks"] = marks,
                     ["ms"] = sw.ElapsedMilliseconds
                 });
             }
@@ -344,7 +343,7 @@ internal sealed partial class Studio
                 {
                     // An untitled chapter is marked with its 1-based number. Its time is the
                     // samples spooled before it.
-                    marks.Add((c.Title.Length == 0 ? (i + 1).ToString() : c.Title, frames / 44100.0));
+                    marks.Add((c.Title.Length == 0 ? (i + 1).ToString() : c.Title, frames / OutRate));
                     // The spool is created only once a chapter has produced audio.
                     spool ??= new PcmSpool(fmt == "wav" || fmt == "flac");
                     spool.Add(au); frames += au.Length;
@@ -378,7 +377,7 @@ internal sealed partial class Studio
         Send(new JsonObject
         {
             ["event"] = "export", ["state"] = "done", ["files"] = files, ["ms"] = sw.ElapsedMilliseconds,
-            ["seconds"] = perChapter ? 0 : frames / 44100.0
+            ["seconds"] = perChapter ? 0 : frames / OutRate
         });
     }
 

@@ -91,7 +91,7 @@ internal sealed class VideoMaker
         // captions; its own stop, so a cancel here leaves Studio's exports alone.
         var (s, chapters) = Studio.Parse(o);
         float[]? music = null;
-        if (s.MusicPath != null) try { music = AudioIO.Read(s.MusicPath, 44100); } catch (Exception) { }
+        if (s.MusicPath != null) try { music = AudioIO.Read(s.MusicPath, Studio.OutRate); } catch (Exception) { }
         List<float[]> parts = new();
         List<double> starts = new(), scales = new();
         long total = 0;
@@ -102,7 +102,7 @@ internal sealed class VideoMaker
             var (audio, marks) = Studio.Shared.ChapterAudioMarked(ch, s, music, () => _cancel);
             for (int i = 0; i < ch.Items.Count; i++)
             {
-                starts.Add(i < marks.Count ? total / 44100.0 + marks[i] : double.NaN);
+                starts.Add(i < marks.Count ? total / Studio.OutRate + marks[i] : double.NaN);
                 scales.Add(Math.Max(0.25, ch.Items[i].Rate) * Math.Max(0.25, s.Speed));
             }
             parts.Add(audio);
@@ -111,14 +111,14 @@ internal sealed class VideoMaker
         if (_cancel) return -1;
         if (total == 0) throw new InvalidDataException("the chapters have no audio");
 
-        int frames = (int)Math.Ceiling(total * (double)Fps / 44100);
+        int frames = (int)Math.Ceiling(total * (double)Fps / Studio.OutRate);
         k.Lay(Captions(o, starts, scales));
         float[]? levels = k.Design == "pulse" ? Levels(parts, frames) : null;
         int batch = Environment.GetEnvironmentVariable("KB_VIDEO_SERIAL") is { Length: > 0 } ? 1 : Math.Max(1, Sys.Threads);
         Frame[] slots = Enumerable.Range(0, batch).Select(_ => new Frame(k.W, k.H)).ToArray();
         try
         {
-            using Mp4Writer w = new(path, k.W, k.H, Fps, (int)Math.Min(16_000_000L, (long)k.W * k.H * Fps / 10), 44100, false, true, true);
+            using Mp4Writer w = new(path, k.W, k.H, Fps, (int)Math.Min(16_000_000L, (long)k.W * k.H * Fps / 10), (int)Studio.OutRate, false, true, true);
             long heard = 0;
             for (int f0 = 0; f0 < frames; f0 += batch)
             {
@@ -134,23 +134,23 @@ internal sealed class VideoMaker
                 });
                 k.Clip?.Drop();
                 for (int i = 0; i < n; i++) w.WriteVideo(slots[i].Nv12, f0 + i);
-                heard = WriteAudio(w, parts, heard, Math.Min(total, (long)(f0 + n) * 44100 / Fps));
+                heard = WriteAudio(w, parts, heard, Math.Min(total, (long)(f0 + n) * (int)Studio.OutRate / Fps));
                 Progress(0.1 + 0.9 * (f0 + n) / frames);
             }
             WriteAudio(w, parts, heard, total);
             w.Finish();
         }
         finally { foreach (Frame f in slots) f.Dispose(); }
-        return total / 44100.0;
+        return total / Studio.OutRate;
     }
 
     // Samples [from, to) of the chapters' audio as 16-bit PCM, a second at a time; returns to.
     private static long WriteAudio(Mp4Writer w, List<float[]> parts, long from, long to)
     {
-        byte[] pcm = new byte[44100 * 2];
+        byte[] pcm = new byte[(int)Studio.OutRate * 2];
         while (from < to)
         {
-            int n = (int)Math.Min(44100, to - from), p = 0;
+            int n = (int)Math.Min((int)Studio.OutRate, to - from), p = 0;
             long at = from, first = 0;
             for (int i = 0; i < n; i++, at++)
             {
@@ -174,7 +174,7 @@ internal sealed class VideoMaker
         foreach (float[] p in parts)
             foreach (float x in p)
             {
-                int f = (int)(k++ * Fps / 44100);
+                int f = (int)(k++ * Fps / (int)Studio.OutRate);
                 if (f < frames) { sum[f] += x * x; count[f]++; }
             }
         float[] lv = new float[frames];
