@@ -67,7 +67,7 @@ sealed class EpubMaker {
 		string title = JsonUtil.S(meta, "title").Length > 0 ? JsonUtil.S(meta, "title") : "Audiobook";
 		string author = JsonUtil.S(meta, "author"), narrator = JsonUtil.S(meta, "narrator");
 		string lang = JsonUtil.S(o, "lang").Length > 0 ? JsonUtil.S(o, "lang") : "en";
-		string rtl = lang is "ar" or "he" or "fa" or "ur" ? "rtl" : "ltr";
+		string dir = lang is "ar" or "he" or "fa" or "ur" ? "rtl" : "ltr";
 
 		// Each export gets its own temp folder, named with a new GUID. The finally below always
 		// removes it, whether the build worked or failed.
@@ -167,7 +167,7 @@ sealed class EpubMaker {
 				if (!xhtmlBody.Contains("<h1")) xhtmlBody = "<h1>" + X(cname) + "</h1>\n" + xhtmlBody;
 
 				File.WriteAllText(Path.Combine(oebps, "text", "ch" + cid + ".xhtml"),
-					$"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE html>\n<html xmlns=\"http://www.w3.org/1999/xhtml\" xmlns:epub=\"http://www.idpf.org/2007/ops\" xml:lang=\"{lang}\" lang=\"{lang}\" dir=\"{rtl}\">\n" +
+					$"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE html>\n<html xmlns=\"http://www.w3.org/1999/xhtml\" xmlns:epub=\"http://www.idpf.org/2007/ops\" xml:lang=\"{lang}\" lang=\"{lang}\" dir=\"{dir}\">\n" +
 					$"<head><meta charset=\"utf-8\"/><title>{X(cname)}</title><link rel=\"stylesheet\" type=\"text/css\" href=\"../style.css\"/></head>\n<body><section epub:type=\"chapter\">\n{xhtmlBody}</section></body></html>", utf8);
 
 				// Only chapters that have at least one timed line get a SMIL file and a
@@ -186,12 +186,12 @@ sealed class EpubMaker {
 
 			// nav doc (also the chapter list) and package
 			File.WriteAllText(Path.Combine(oebps, "nav.xhtml"),
-				$"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE html>\n<html xmlns=\"http://www.w3.org/1999/xhtml\" xmlns:epub=\"http://www.idpf.org/2007/ops\" xml:lang=\"{lang}\" lang=\"{lang}\" dir=\"{rtl}\">\n" +
+				$"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE html>\n<html xmlns=\"http://www.w3.org/1999/xhtml\" xmlns:epub=\"http://www.idpf.org/2007/ops\" xml:lang=\"{lang}\" lang=\"{lang}\" dir=\"{dir}\">\n" +
 				$"<head><meta charset=\"utf-8\"/><title>{X(title)}</title></head>\n<body><nav epub:type=\"toc\" id=\"toc\"><h1>{X(title)}</h1><ol>\n{string.Join("\n", navLinks)}\n</ol></nav></body></html>", utf8);
 
 			// A new identifier is made on every export, so two exports of the same book never
 			// share an id.
-			string opf = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"3.0\" unique-identifier=\"bookid\" xml:lang=\"{lang}\" dir=\"{rtl}\">\n<metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\">\n" +
+			string opf = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"3.0\" unique-identifier=\"bookid\" xml:lang=\"{lang}\" dir=\"{dir}\">\n<metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\">\n" +
 				$"<dc:identifier id=\"bookid\">urn:uuid:{Guid.NewGuid()}</dc:identifier>\n<dc:title>{X(title)}</dc:title>\n" +
 				(author.Length == 0 ? "" : "<dc:creator>" + X(author) + "</dc:creator>\n") +
 				$"<dc:language>{lang}</dc:language>\n<meta property=\"dcterms:modified\">{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}</meta>\n" +
@@ -199,7 +199,7 @@ sealed class EpubMaker {
 				$"<meta property=\"media:active-class\">-epub-media-overlay-active</meta>\n<meta property=\"media:duration\">{Clock(total)}</meta>\n{string.Join("\n", mediaMeta)}\n" +
 				(coverItem.Length == 0 ? "" : "<meta name=\"cover\" content=\"cover-image\"/>\n") +
 				$"</metadata>\n<manifest>\n<item id=\"nav\" href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/>\n<item id=\"css\" href=\"style.css\" media-type=\"text/css\"/>\n{coverItem}\n{string.Join("\n", manifest)}\n</manifest>\n" +
-				$"<spine page-progression-direction=\"{rtl}\">\n{string.Join("\n", spine)}\n</spine>\n</package>";
+				$"<spine page-progression-direction=\"{dir}\">\n{string.Join("\n", spine)}\n</spine>\n</package>";
 			File.WriteAllText(Path.Combine(oebps, "package.opf"), opf, utf8);
 
 			// pack: mimetype first and stored - EPUB needs it that way

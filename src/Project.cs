@@ -107,7 +107,7 @@ internal static class Project
         // Arabic date in Arabic; otherwise the user's culture when it is an
         // English Gregorian one, else en-US.
         var ci = System.Globalization.CultureInfo.CurrentCulture;
-        var en = L.Lang == "ar"
+        var dateCulture = L.Lang == "ar"
             ? new System.Globalization.CultureInfo("ar-AE")
             : ci.TwoLetterISOLanguageName == "en"
                 && ci.Calendar is System.Globalization.GregorianCalendar
@@ -117,7 +117,7 @@ internal static class Project
         {
             name,
             L.T("Packaged by SelnoLor {0} on {1}")
-                .Replace("{0}", "1.0.81").Replace("{1}", DateTime.Now.ToString("f", en)),
+                .Replace("{0}", "1.0.81").Replace("{1}", DateTime.Now.ToString("f", dateCulture)),
             "",
         };
 
