@@ -44,21 +44,21 @@ internal static class DSP
         // stays above the threshold, to at most 15 frames (150 ms).
         int e0 = Math.Min(nf, last + 1 + 4);
         while (e0 < nf && e0 < last + 1 + 15 && rms[e0] > tail) e0++;
-        float quiet = float.MaxValue; int lead = -1;
+        float quiet = float.MaxValue; int burst = -1;
         // This scans up to 30 frames after the last word for a late burst. A burst frame is 20 dB
         // over the tail threshold and 12 dB over the quietest frame seen so far in the scan. The
         // last such frame wins.
         for (int i = last + 1; i < Math.Min(nf, last + 31); i++)
         {
             quiet = Math.Min(quiet, rms[i]);
-            if (rms[i] > tail * 10 && rms[i] > quiet * 4) lead = i;
+            if (rms[i] > tail * 10 && rms[i] > quiet * 4) burst = i;
         }
-        if (lead >= 0)
+        if (burst >= 0)
         {
             // The burst is followed while it stays above the tail, for at most 10 frames, and 2
             // more frames are kept after it.
-            int e = lead;
-            while (e < nf && e < lead + 10 && rms[e] > tail) e++;
+            int e = burst;
+            while (e < nf && e < burst + 10 && rms[e] > tail) e++;
             e0 = Math.Max(e0, Math.Min(nf, e + 2));   // past a late burst after the last word
         }
         int s0 = Math.Max(0, first - 4);              // leading edge: 4 frames of lead-in, more while the room tail continues
@@ -106,9 +106,9 @@ internal static class DSP
         var o = outlist.ToArray();
         // The end fades are 25 ms out and 10 ms in, each capped at half the output so they cannot
         // overlap. Both are raised-cosine, so the first and last samples land at exactly zero.
-        int el = Math.Min(o.Length / 2, (int)(sr * 0.025)), eo = Math.Min(o.Length / 2, (int)(sr * 0.010));
-        for (int i = 0; i < el; i++) o[o.Length - el + i] *= (float)(0.5 + 0.5 * Math.Cos(Math.PI * (i + 1) / el));
-        for (int i = 0; i < eo; i++) o[i] *= (float)(0.5 - 0.5 * Math.Cos(Math.PI * i / eo));
+        int fadeOut = Math.Min(o.Length / 2, (int)(sr * 0.025)), fadeIn = Math.Min(o.Length / 2, (int)(sr * 0.010));
+        for (int i = 0; i < fadeOut; i++) o[o.Length - fadeOut + i] *= (float)(0.5 + 0.5 * Math.Cos(Math.PI * (i + 1) / fadeOut));
+        for (int i = 0; i < fadeIn; i++) o[i] *= (float)(0.5 - 0.5 * Math.Cos(Math.PI * i / fadeIn));
         return o;
     }
 
@@ -153,10 +153,10 @@ internal static class DSP
             {
                 // Appending 0.6 s of zeros gives the reverb tail room, so the output is longer
                 // than the input.
-                var lit = new float[y.Length + (int)(sr * 0.6)];
-                Array.Copy(y, lit, y.Length);
+                var padded = new float[y.Length + (int)(sr * 0.6)];
+                Array.Copy(y, padded, y.Length);
                 // The last argument scales with sr/44100: 0.55 at 44.1 kHz, about 0.6 at 48 kHz.
-                y = SoundLib.Reverb(lit, (float)tone.Room * 0.28f, 0.55 * sr / 44100);
+                y = SoundLib.Reverb(padded, tone.Room * 0.28f, 0.55 * sr / 44100);
             }
         }
         return y;
@@ -189,10 +189,10 @@ internal static class DSP
             int off = (int)(f * aHop);
             if (f > 0)
             {
-                // pi is where the previous grain's source would naturally continue. The candidate
+                // tail is where the previous grain's source would naturally continue. The candidate
                 // most like it, tried at every 2nd offset and compared on every 4th sample,
                 // becomes this grain's offset.
-                int pi = prevOff + hop; double best = double.NegativeInfinity; int bo = off;
+                int tail = prevOff + hop; double best = double.NegativeInfinity; int bestOff = off;
                 // Candidates stay at least win samples from the end so that a whole grain can be
                 // read.
                 int lo = Math.Max(0, off - search), hi = Math.Min(x.Length - win, off + search);
@@ -201,16 +201,16 @@ internal static class DSP
                     double s = 0; // dot product at a stride of 4 over the overlap
                     for (int i = 0; i < hop; i += 4)
                     {
-                        int a = pi + i, b = c + i;
+                        int a = tail + i, b = c + i;
                         if (a >= x.Length || b >= x.Length) break;
                         s += x[a] * x[b];
                     }
                     // raw dot product, no level normalization
-                    if (s > best) { best = s; bo = c; }
+                    if (s > best) { best = s; bestOff = c; }
                 }
                 // no search range left near the end: clamp the nominal offset into the input
-                if (hi < lo) bo = Math.Max(0, Math.Min(off, x.Length - 1));
-                off = bo;
+                if (hi < lo) bestOff = Math.Max(0, Math.Min(off, x.Length - 1));
+                off = bestOff;
             }
             // Samples past the input end are skipped, so a grain near the end is shortened.
             for (int i = 0; i < win && pos + i < o.Length; i++) { int si = off + i; if (si >= x.Length) break; o[pos + i] += x[si] * w[i]; }
@@ -240,16 +240,16 @@ internal static class DSP
             // infinity.
             return -0.691 + 10 * Math.Log10(Math.Max(msq0, 1e-12));
         }
-        var loud = new List<double>();
+        var blocks = new List<double>();
         for (int off = 0; off + win <= y.Length; off += step)
         {
             double msq = 0;
             for (int i = off; i < off + win; i++) msq += y[i] * y[i];
-            loud.Add(msq / win);
+            blocks.Add(msq / win);
         }
         // The gates compare block loudness, but the averages are always taken over mean-square
         // power, never over dB values.
-        var over = loud.Where(p => -0.691 + 10 * Math.Log10(Math.Max(p, 1e-12)) > -70).ToList();
+        var over = blocks.Where(p => -0.691 + 10 * Math.Log10(Math.Max(p, 1e-12)) > -70).ToList();
         // When every block is under -70 LUFS, -70 is the result.
         if (over.Count == 0) return -70;
         double rel = -0.691 + 10 * Math.Log10(over.Average()) - 10;
@@ -261,12 +261,12 @@ internal static class DSP
 
     private static Biquad.Coef KShelf(double sr)
     {
-        const double vh = 1681.974450955533, vb = 3.999843853973347, q = 0.7071752369554196;
+        const double f0 = 1681.974450955533, g = 3.999843853973347, q = 0.7071752369554196;
         // This is a bilinear transform with tan prewarping. DC gain works out to 1 and the gain at
-        // Nyquist to vk.
-        double k = Math.Tan(Math.PI * vh / sr), vk = Math.Pow(10, vb / 20), vk2 = Math.Pow(vk, 0.4996667741545416);
+        // Nyquist to vh.
+        double k = Math.Tan(Math.PI * f0 / sr), vh = Math.Pow(10, g / 20), vb = Math.Pow(vh, 0.4996667741545416);
         double a0 = 1 + k / q + k * k;
-        return new((vk + vk2 * k / q + k * k) / a0, 2 * (k * k - vk) / a0, (vk - vk2 * k / q + k * k) / a0,
+        return new((vh + vb * k / q + k * k) / a0, 2 * (k * k - vh) / a0, (vh - vb * k / q + k * k) / a0,
             2 * (k * k - 1) / a0, (1 - k / q + k * k) / a0);
     }
     private static Biquad.Coef KHighPass(double sr)
@@ -284,7 +284,7 @@ internal static class DSP
     internal static void Limit(float[] x, double sr, double ceilingDB)
     {
         // The ceiling is linear here: -1 dB gives 0.891.
-        float face = (float)Math.Pow(10, ceilingDB / 20);
+        float ceiling = (float)Math.Pow(10, ceilingDB / 20);
         // The lookahead is 5 ms, 220 samples at 44.1 kHz, and at least one sample.
         int lookahead = Math.Max(1, (int)(0.005 * sr));
         // This is the one-pole release: the gap to the target shrinks by 1/e every 80 ms.
@@ -295,12 +295,12 @@ internal static class DSP
             float m = Math.Abs(x[i]);
             // This is the gain that brings the sample exactly to the ceiling, or 1 where it is
             // already under.
-            want[i] = m > face ? face / m : 1;
+            want[i] = m > ceiling ? ceiling / m : 1;
         }
-        var segment = new float[x.Length];
+        var ahead = new float[x.Length];
         // The queue stays monotonic, because each new value removes larger ones at the back. Its
         // front is the minimum want over [i, i + lookahead].
-        var env = new LinkedList<(int Index, float Value)>();
+        var queue = new LinkedList<(int Index, float Value)>();
         // Starting lookahead samples early fills the queue with the first window, so a peak in
         // the first 5 ms is seen ahead too.
         for (int i = -lookahead; i < x.Length; i++)
@@ -308,29 +308,29 @@ internal static class DSP
             int j = i + lookahead;
             if (j < x.Length)
             {
-                while (env.Count > 0 && env.Last!.Value.Value >= want[j]) env.RemoveLast();
-                env.AddLast((j, want[j]));
+                while (queue.Count > 0 && queue.Last!.Value.Value >= want[j]) queue.RemoveLast();
+                queue.AddLast((j, want[j]));
             }
-            while (env.Count > 0 && env.First!.Value.Index < i) env.RemoveFirst();
+            while (queue.Count > 0 && queue.First!.Value.Index < i) queue.RemoveFirst();
             if (i < 0) continue;
-            // segment[i] is the smallest gain any sample in the coming window needs, so the gain
+            // ahead[i] is the smallest gain any sample in the coming window needs, so the gain
             // starts falling before a peak arrives.
-            segment[i] = Math.Min(want[i], env.Count > 0 ? env.First!.Value.Value : 1f);
+            ahead[i] = Math.Min(want[i], queue.Count > 0 ? queue.First!.Value.Value : 1f);
         }
-        float env_ = 1;
+        float gain = 1;
         // The sum is seeded with ones so the gain starts at unity instead of ramping up from zero.
         double sum = lookahead;
-        var face2 = new float[lookahead];
-        Array.Fill(face2, 1f);
+        var ring = new float[lookahead];
+        Array.Fill(ring, 1f);
         for (int i = 0; i < x.Length; i++)
         {
-            sum += (double)segment[i] - face2[i % lookahead];
-            face2[i % lookahead] = segment[i];
+            sum += (double)ahead[i] - ring[i % lookahead];
+            ring[i % lookahead] = ahead[i];
             float s = Math.Min((float)(sum / lookahead), want[i]); // peak-safe before the release curve too
             // Downward moves are instant, and upward moves follow the release curve.
-            env_ = s < env_ ? s : s - (s - env_) * rel;
-            x[i] *= env_;
-            if (Math.Abs(x[i]) > face) x[i] = x[i] > 0 ? face : -face; // safety ceiling, not the normal path
+            gain = s < gain ? s : s - (s - gain) * rel;
+            x[i] *= gain;
+            if (Math.Abs(x[i]) > ceiling) x[i] = x[i] > 0 ? ceiling : -ceiling; // safety ceiling, not the normal path
         }
     }
 

@@ -446,7 +446,7 @@ internal sealed partial class Studio
         {
             "/", "\\", ":", "?", "%", "*", "|", "\"", "<", ">", "\n", "\r", "\t"
         };
-        var t = string.Join(" ", bad.Aggregate(s, (acc, ch) => acc.Replace(ch, " "))).Trim();
+        var t = bad.Aggregate(s, (acc, ch) => acc.Replace(ch, " ")).Trim();
         // A name left empty after replacement becomes "Audiobook". Names are cut to 80 characters.
         return t.Length == 0 ? "Audiobook" : (t.Length > 80 ? t[..80] : t);
     }
