@@ -51,8 +51,8 @@ internal static class SoundLib {
         /// Band-pass with constant 0 dB peak gain; b1 is zero for this form, so only b0 and b2 are
         /// kept.
         /// </summary>
-        public void Set(double f, double q) { double w = 2 * Math.PI * f / Sr, a = Math.Sin(w) / (2 * q), nn = 1 + a;
-            b0 = (float)(a / nn); b2 = (float)(-a / nn); a1 = (float)(-2 * Math.Cos(w) / nn); a2 = (float)((1 - a) / nn); }
+        public void Set(double f, double q) { double w = 2 * Math.PI * f / Sr, a = Math.Sin(w) / (2 * q), a0 = 1 + a;
+            b0 = (float)(a / a0); b2 = (float)(-a / a0); a1 = (float)(-2 * Math.Cos(w) / a0); a2 = (float)((1 - a) / a0); }
         public float Run(float x) { float o = b0 * x + b2 * x2 - a1 * y1 - a2 * y2; x2 = x1; x1 = x; y2 = y1; y1 = o; return o; }
     }
     /// <summary>
@@ -199,18 +199,18 @@ internal static class SoundLib {
             }
             case "oud": {
                 double[] scale = [62, 63, 66, 67, 69, 70, 72, 74]; int[] mel = [0, 1, 2, 3, 2, 1, 0, -1, 0, 2, 3, 4, 5, 4, 3, 2, 3, 2, 1, 0, 1, 2, 1, 0];
-                double q = 0.42; var c = new float[0];
+                double step = 0.42; var c = new float[0];
                 for (int r = 0; r < 6; r++) for (int k = 0; k < mel.Length; k++) { int deg = mel[k];
                     // A degree of -1 is the lower leading tone at MIDI 60; the others sit one
                     // octave below the scale.
                     double m = deg < 0 ? 60 : scale[deg] - 12;
-                    Add(ref c, Pluck(Hz(m), 1.6, 0.7f, ref rng), (r * mel.Length + k) * q, 0.55f); }
-                double bar = 6 * mel.Length * q;
-                Add(ref c, Pad([50, 57], bar + 2, 500, ref rng), 0, 0.8f);
+                    Add(ref c, Pluck(Hz(m), 1.6, 0.7f, ref rng), (r * mel.Length + k) * step, 0.55f); }
+                double total = 6 * mel.Length * step;
+                Add(ref c, Pad([50, 57], total + 2, 500, ref rng), 0, 0.8f);
                 // Each 4-step group places kicks on steps 0 and 4 and noise hits on steps 1, 3 and
                 // 6, at half-step spacing.
-                for (double t = 0; t < bar; t += 4 * q) foreach (var (off, kick) in new[] { (0, true), (1, false), (3, false), (4, true), (6, false) })
-                { if (kick) Add(ref c, Sine(70, 0.6, 0.15, 0.8f, -40), t + off * q / 2); else Add(ref c, NoiseBurst(0.15, 0.03, 1500, 7000, ref rng), t + off * q / 2, 0.5f); }
+                for (double t = 0; t < total; t += 4 * step) foreach (var (off, kick) in new[] { (0, true), (1, false), (3, false), (4, true), (6, false) })
+                { if (kick) Add(ref c, Sine(70, 0.6, 0.15, 0.8f, -40), t + off * step / 2); else Add(ref c, NoiseBurst(0.15, 0.03, 1500, 7000, ref rng), t + off * step / 2, 0.5f); }
                 return Loop(Reverb(c, 0.28f, 1.0), 2);
             }
             case "rain": case "storm": { int n = N(64); var c = new float[n]; var hp = new LP(); var lp = new LP(); var lp2 = new LP();
@@ -221,7 +221,7 @@ internal static class SoundLib {
                 // Drops are spaced randomly 4 to 34 ms apart and stop short of 64 s, so they fall
                 // inside the buffer.
                 for (double t = 0; t < 63.9; ) { Add(ref c, NoiseBurst(0.03, 0.006, 1500, 6000, ref rng), t, 0.25f + 0.25f * Math.Abs(rng.F())); t += 0.004 + 0.03 * Math.Abs(rng.F()); }
-                if (id == "storm") for (int t2 = 0; t2 < 4; t2++) { var th = NoiseBurst(7, 2.2, 25, 140, ref rng); for (int i = 0; i < th.Length; i++) th[i] *= Math.Min(1, (float)i / N(0.6)) * 3; Add(ref c, th, 4 + t2 * 15 + Math.Abs(rng.F()) * 5, 1.2f); }
+                if (id == "storm") for (int roll = 0; roll < 4; roll++) { var th = NoiseBurst(7, 2.2, 25, 140, ref rng); for (int i = 0; i < th.Length; i++) th[i] *= Math.Min(1, (float)i / N(0.6)) * 3; Add(ref c, th, 4 + roll * 15 + Math.Abs(rng.F()) * 5, 1.2f); }
                 return Loop(c, 3); }
             case "wind": { int n = N(64); var c = new float[n]; var bp = new BP(); var lp = new LP(); var lp2 = new LP();
                 // The band-pass centre is recomputed every 64 samples from slowly filtered noise
@@ -270,11 +270,11 @@ internal static class SoundLib {
             case "magic": { var scale = new double[] { 72, 76, 79, 84, 88, 91, 96, 100 }; var c = new float[0];
                 for (int k = 0; k < scale.Length; k++) Add(ref c, Bell(Hz(scale[k]), 1.8, 0.7), k * 0.07, 0.8f); return Reverb(Pad0(c, 1), 0.45f, 1.4); }
             case "whoosh": { int n = N(1.1); var c = new float[n]; var bp = new BP();
-                for (int i = 0; i < n; i++) { double q = (double)i / n;
+                for (int i = 0; i < n; i++) { double pos = (double)i / n;
                     // The filter sweeps up and back over the sound's length, updated every 32
                     // samples.
-                    if (i % 32 == 0) bp.Set(300 + 2800 * Math.Sin(Math.PI * q), 1.4);
-                    c[i] = bp.Run(rng.F()) * (float)Math.Sin(Math.PI * q) * 2.5f; } return c; }
+                    if (i % 32 == 0) bp.Set(300 + 2800 * Math.Sin(Math.PI * pos), 1.4);
+                    c[i] = bp.Run(rng.F()) * (float)Math.Sin(Math.PI * pos) * 2.5f; } return c; }
             case "heartbeat": { var c = new float[0];
                 for (int k = 0; k < 5; k++) { double t = k * 0.9;
                     Add(ref c, Sine(55, 0.3, 0.07, 1, -30), t); Add(ref c, Sine(48, 0.3, 0.07, 0.7f, -20), t + 0.26); } return Pad0(c, 0.4); }
