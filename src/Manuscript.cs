@@ -105,10 +105,10 @@ internal static class Manuscript {
     // Scanned PDFs often carry little extractable text: fall back to OCR
     // when the text per page is implausibly low.
     var text = pages.ToString();
-    // The OCR threshold is 20 characters per page on average, since 40 * pages / 2 is 20 * pages.
+    // The OCR threshold is 20 characters per page on average.
     // A 10-page PDF with under 200 non-blank characters is sent to OCR, and a PDF reporting 0
     // pages still needs 20.
-    if (text.Trim().Length < 40 * Math.Max(1, pageCount) / 2) text = Scan.OcrPdf(path);
+    if (text.Trim().Length < 20 * Math.Max(1, pageCount)) text = Scan.OcrPdf(path);
     return One(title.Trim().Length > 0 ? title.Trim() : name, author, UnwrapPdf(text));
   }
 
@@ -124,7 +124,7 @@ internal static class Manuscript {
     // The body height is the median letter glyph height on the page, or 10 when no letter is
     // taller than 2 units. Every band threshold below is a multiple of it.
     double body = heights.Count == 0 ? 10 : heights[heights.Count / 2];
-    var bands = new List<(List<UglyToad.PdfPig.Content.Word> ws, bool gutter)>();
+    var bands = new List<(List<UglyToad.PdfPig.Content.Word> ws, bool gapAbove)>();
     double prevBottom = 0, prevTop = 0; bool havePrev = false;
     foreach (var w in words) {
       var r = w.BoundingBox;
@@ -171,10 +171,10 @@ internal static class Manuscript {
     // keep their extracted order.
     if (!rtl || !x.Any(IsArabic) || w.Letters.Count < 2) return x;
     var first = w.Letters[0].GlyphRectangle.Left;
-    var lbw = w.Letters[^1].GlyphRectangle.Left;
+    var last = w.Letters[^1].GlyphRectangle.Left;
     // If the first letter sits left of the last one, the letters came out in visual order, so they
     // are reversed into logical order.
-    if (lbw > first) return string.Concat(w.Letters.Reverse().Select(l => l.Value));
+    if (last > first) return string.Concat(w.Letters.Reverse().Select(l => l.Value));
     return x;
   }
   static bool IsArabic(char c) => c is >= '\u0600' and <= '\u06FF' or >= '\u0750' and <= '\u077F' or >= '\uFB50' and <= '\uFDFF' or >= '\uFE70' and <= '\uFEFF';
@@ -311,7 +311,7 @@ internal static class Manuscript {
     XNamespace t = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
     if (z.GetEntry("content.xml")?.Open() is not { } ci) throw new InvalidDataException("odt");
     var content = XDocument.Load(ci);
-    var out2 = new List<string>();
+    var paras = new List<string>();
     foreach (var n in content.Descendants().Where(e => e.Name == t + "h" || e.Name == t + "p")) {
       // Nested paragraphs, as in frames or notes, are skipped because OdtText already walks them
       // inside their container.
@@ -319,20 +319,19 @@ internal static class Manuscript {
       var body = OdtText(n, t).Trim();
       // Headings in ODT are their own elements — give each a markdown line so the
       // reader's outline sees the structure.
-      out2.Add(n.Name == t + "h" && body.Length > 0 ? "# " + body : body);
+      paras.Add(n.Name == t + "h" && body.Length > 0 ? "# " + body : body);
     }
     var title = ""; string author = "";
     try {
       if (z.GetEntry("meta.xml") is { } mi) {
         var meta = XDocument.Load(mi.Open());
-        XNamespace dc = "http://purl.org/dc/elements/1.1/", meta2 = "urn:oasis:names:tc:opendocument:xmlns:meta:1.0";
+        XNamespace dc = "http://purl.org/dc/elements/1.1/", metaNs = "urn:oasis:names:tc:opendocument:xmlns:meta:1.0";
         title = (meta.Descendants(dc + "title").FirstOrDefault()?.Value ?? "").Trim();
-        string raw = (meta.Descendants(meta2 + "initial-creator").FirstOrDefault()?.Value
-                      ?? meta.Descendants(dc + "creator").FirstOrDefault()?.Value ?? "");
-        author = raw.Trim();
+        author = (meta.Descendants(metaNs + "initial-creator").FirstOrDefault()?.Value
+                  ?? meta.Descendants(dc + "creator").FirstOrDefault()?.Value ?? "").Trim();
       }
     } catch (Exception) { }   // missing metadata is not a failure
-    return One(title.Length > 0 ? title : name, author, string.Join("\n", out2));
+    return One(title.Length > 0 ? title : name, author, string.Join("\n", paras));
   }
 
   private static string OdtText(XElement e, XNamespace t) {
@@ -406,12 +405,10 @@ internal static class Manuscript {
       return runs.ToString();
     }
     // UTF-16 is read little-endian: the low byte comes first.
-    Func<int, (char, int)> cWide = i => ((char)(d[i] | (d[i + 1] << 8)), 2);
-    var wide = Sweep(cWide, 2);
+    var wide = Sweep(i => ((char)(d[i] | (d[i + 1] << 8)), 2), 2);
     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     var cp = Encoding.GetEncoding(1252);
-    Func<int, (char, int)> cAscii = i => (cp.GetString(d, i, 1)[0], 1);
-    var narrow = Sweep(cAscii, 1);
+    var narrow = Sweep(i => (cp.GetString(d, i, 1)[0], 1), 1);
     // On a tie the UTF-16 reading wins. Under 20 characters after trimming is treated as
     // unreadable.
     var text = (wide.Count(char.IsLetter) >= narrow.Count(char.IsLetter) ? wide : narrow).Trim();
@@ -456,8 +453,8 @@ internal static class Manuscript {
       if (entry is null) continue;
       var html = new StreamReader(entry.Open(), Encoding.UTF8).ReadToEnd();
       var head = "";
-      var m2 = Regex.Match(html, "<h[1-3][^>]*>[\\s\\S]*?</h[1-3]>");
-      if (m2.Success) head = Scan.Decode(Regex.Replace(m2.Value, "<[^>]+>", "")).Trim();
+      var match = Regex.Match(html, "<h[1-3][^>]*>[\\s\\S]*?</h[1-3]>");
+      if (match.Success) head = Scan.Decode(Regex.Replace(match.Value, "<[^>]+>", "")).Trim();
       var text = Scan.HtmlText(html).Trim();
       // The chapter heading is removed from the start of the text so it is not read twice.
       if (head.Length > 0 && text.StartsWith(head)) text = text[head.Length..].Trim();
