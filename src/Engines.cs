@@ -42,7 +42,7 @@ internal sealed class Engines {
     // A mirror to fetch from instead of the manifest's own host.
     string? host = Environment.GetEnvironmentVariable("KB_ENGINES_BASE");
     // Only URLs under the manifest's own download host are rewritten; any other URL is kept as is.
-    string H(string u) => host == null ? u
+    string Mirror(string u) => host == null ? u
       : u.Replace("https://downloads.vendor.example/", host);
     foreach (var (id, node) in all) {
       // Keys starting with an underscore are manifest metadata, not pieces.
@@ -52,7 +52,7 @@ internal sealed class Engines {
         JsonUtil.S(e, "file").Length > 0 ? JsonUtil.S(e, "file") : id,
         (long)JsonUtil.D(e, "bytes", 0),
         JsonUtil.S(e, "sha256"),
-        JsonUtil.Strs(e, "parts").Select(H).ToArray(),
+        JsonUtil.Strs(e, "parts").Select(Mirror).ToArray(),
         (long)JsonUtil.D(e, "partBytes", 256.0 * 1024 * 1024),
         e["unzip"] == null ? null : JsonUtil.S(e, "unzip"));
     }
@@ -128,10 +128,10 @@ internal sealed class Engines {
         ["installed"] = Installed(id), ["usable"] = Usable(id), ["path"] = PathOf(id) ?? "", ["bytes"] = s.Bytes, ["group"] = s.Group};
       if (groups[s.Group] == null) {                            // first member prints totals for the whole group
         var ids = IdsIn(s.Group).ToList();
-        bool q; lock (_queue) q = _queue.Any(i => _specs[i].Group == s.Group);
+        bool queued; lock (_queue) queued = _queue.Any(i => _specs[i].Group == s.Group);
         groups[s.Group] = new JsonObject {
           ["installed"] = GroupInstalled(s.Group), ["have"] = Have(ids), ["total"] = Total(ids),
-          ["active"] = cur == s.Group, ["queued"] = q};
+          ["active"] = cur == s.Group, ["queued"] = queued};
       }
     }
     o["_groups"] = groups;
@@ -212,76 +212,76 @@ internal sealed class Engines {
         // after this starts a new loop.
         string? id; lock (_queue) if ((id = _queue.FirstOrDefault()) == null) _cts = null;
         if (id == null) break;
-        var g = _specs[id];
+        var s = _specs[id];
         // The last group is finished — say so before its successor reports to the same bar.
-        if (_lastGroup != null && _lastGroup != g.Group) {
+        if (_lastGroup != null && _lastGroup != s.Group) {
           Send(_lastGroup, "done");
-          _startedAt = DateTime.UtcNow; _startedBytes = Have(IdsIn(g.Group));
+          _startedAt = DateTime.UtcNow; _startedBytes = Have(IdsIn(s.Group));
         }
-        _lastGroup = g.Group;
+        _lastGroup = s.Group;
         _currentId = id;
         // A piece that is already complete is dropped from the queue without any network traffic.
         if (Installed(id)) { lock (_queue) _queue.Remove(id); continue; }
         try {
-          long have = PartialSize(g);
-          if (have < g.Bytes) {
+          long have = PartialSize(s);
+          if (have < s.Bytes) {
             // The part index comes from the bytes already on disk; with 256 MB parts, 600 MB on
             // disk resumes at part 2. If the file on disk reaches past the listed parts, the part
             // count no longer matches the declared size.
-            int part = (int)(have / g.PartBytes);
-            if (part >= g.Parts.Length) throw new IOException("pieces missing");   // size changed
+            int part = (int)(have / s.PartBytes);
+            if (part >= s.Parts.Length) throw new IOException("pieces missing");   // size changed
             State = "downloading";
-            await PieceAsync(http, g, part, ct);
+            await PieceAsync(http, s, part, ct);
             attempts = 0;
             // Each pass fetches one part and then loops, so a Cancel or an emptied queue is
             // noticed between parts.
             continue;            // the loop's now-empty check ends a pause cleanly
           }
           State = "verifying";
-          Send(g.Group, "verifying");
+          Send(s.Group, "verifying");
           var sum = await Task.Run(() => {
-            using var sha = SHA256.Create(); using var fs = File.OpenRead(Partial(g));
+            using var sha = SHA256.Create(); using var fs = File.OpenRead(Partial(s));
             return Convert.ToHexString(sha.ComputeHash(fs)).ToLowerInvariant(); }, ct);
           // A bad sum deletes the whole partial, so the next attempt downloads from part 0.
-          if (sum != g.Sha256) { File.Delete(Partial(g)); throw new IOException("checksum"); }
-          if (g.Unzip != null) {
-            var dir = Path.Combine(Dir, g.Unzip);
+          if (sum != s.Sha256) { File.Delete(Partial(s)); throw new IOException("checksum"); }
+          if (s.Unzip != null) {
+            var dir = Path.Combine(Dir, s.Unzip);
             // Stale or half-extracted output is cleared, because extraction fails on files that
             // already exist.
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            ZipFile.ExtractToDirectory(Partial(g), dir);
+            ZipFile.ExtractToDirectory(Partial(s), dir);
             // The marker is written last and holds the checksum, so Installed is only true after a
             // complete extraction.
-            File.WriteAllText(Path.Combine(dir, ".ok"), g.Sha256);
-            File.Delete(Partial(g));
+            File.WriteAllText(Path.Combine(dir, ".ok"), s.Sha256);
+            File.Delete(Partial(s));
           } else {
-            File.Move(Partial(g), Path.Combine(Dir, g.File), true);
+            File.Move(Partial(s), Path.Combine(Dir, s.File), true);
           }
           attempts = 0;
           string? next;
           lock (_queue) { _queue.Remove(id); next = _queue.FirstOrDefault(); }
-          Send(g.Group, "fileDone", new JsonObject { ["which"] = id });
+          Send(s.Group, "fileDone", new JsonObject { ["which"] = id });
           // Group-level "done" is sent only when the next queued piece belongs to another group or
           // nothing is left.
-          if (next == null || _specs[next].Group != g.Group) { Send(g.Group, "done"); _lastGroup = null; }
+          if (next == null || _specs[next].Group != s.Group) { Send(s.Group, "done"); _lastGroup = null; }
         } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
           throw;
         } catch (Exception ex) {
           attempts++;
-          Log($"{g.File}: {ex.Message} (attempt {attempts})");
+          Log($"{s.File}: {ex.Message} (attempt {attempts})");
           // A full disk won't be fixed by retrying – report it instead of sitting there.
           bool space = ex is IOException io && ((io.HResult & 0xFFFF) is 39 or 112);
           if (attempts > 8 || space) {
-            Log($"{g.File}: gave up");
+            Log($"{s.File}: gave up");
             State = "error";
             // Dropping the rest of the group keeps the loop from starting pieces of a set that
             // can't be completed.
-            lock (_queue) _queue.RemoveAll(i => _specs[i].Group == g.Group);  // a broken engine stops the set
+            lock (_queue) _queue.RemoveAll(i => _specs[i].Group == s.Group);  // a broken engine stops the set
             _lastGroup = null;
             // `retrying` is for waits; giving up is `error`, with the space figures
             // when that was the cause.
-            Send(g.Group, "error", space ? new JsonObject { ["reason"] = "space",
-              ["needed"] = Needed(IdsIn(g.Group).Where(i => !Installed(i))),
+            Send(s.Group, "error", space ? new JsonObject { ["reason"] = "space",
+              ["needed"] = Needed(IdsIn(s.Group).Where(i => !Installed(i))),
               ["free"] = Math.Max(0, Free()) } : null);
             attempts = 0;
             // Reset and carry on, so pieces of other queued groups still download.
@@ -291,7 +291,7 @@ internal sealed class Engines {
           // Backoff grows per attempt and stays at 90 s from the eighth retry on. Attempt 1 waits
           // 2 s and attempt 3 waits 8 s.
           double wait = new[] { 2, 4, 8, 15, 30, 45, 60, 90 }[Math.Min(attempts - 1, 7)];
-          Send(g.Group, "retrying", new JsonObject { ["wait"] = wait });
+          Send(s.Group, "retrying", new JsonObject { ["wait"] = wait });
           await Task.Delay(TimeSpan.FromSeconds(wait), ct);
         }
       }
