@@ -208,7 +208,7 @@ internal sealed class VoiceEngine
     private JsonObject? _current;
     private readonly HashSet<string> _retried = [];
     private readonly HashSet<string> _dropped = [];
-    private (string Pocket, string S3Gen)? _models;
+    private (string T3, string S3Gen)? _models;
     private string? _fastDir, _fastArDir;
     private bool _stopping;
     private string? _fastStamp;
@@ -228,7 +228,7 @@ internal sealed class VoiceEngine
     {
         // Identical models leave a running engine alone. Any change kills it, and Ended respawns
         // it with the new arguments.
-        if (_models is { } m && m.Pocket == t3 && m.S3Gen == s3) return;
+        if (_models is { } m && m.T3 == t3 && m.S3Gen == s3) return;
         _models = (t3, s3);
         if (_proc != null) Restart();
     }
@@ -273,7 +273,7 @@ internal sealed class VoiceEngine
         {
             if (!_models.HasValue) return;
             exe = Exe;
-            args = $"--model \"{Sys.Short(_models.Value.Pocket)}\" --s3gen-gguf \"{Sys.Short(_models.Value.S3Gen)}\" --serve --threads {Sys.Threads}";
+            args = $"--model \"{Sys.Short(_models.Value.T3)}\" --s3gen-gguf \"{Sys.Short(_models.Value.S3Gen)}\" --serve --threads {Sys.Threads}";
         }
         Process? p = null;
         // p is captured by the callbacks before it is assigned. The callbacks only run via Ui.Post
@@ -440,7 +440,7 @@ internal sealed class VoiceEngine
                 // most one crash for the engine's lifetime. A second crash on the same id reports
                 // an error instead of looping.
                 if (_retried.Add(id)) _queue.Insert(0, c); // one retry after a death, then fail it
-                else if (!deliberate)
+                else
                     Send(new JsonObject { ["event"] = "voice", ["state"] = "error", ["id"] = id, ["error"] = "engine stopped" });
             }
         }
@@ -529,9 +529,9 @@ internal sealed class TextEngine
     /// <summary>The helper could not be started (binary missing or start blocked/failed).</summary>
     private void FailQueued()
     {
-        var ids = _queue.ToList();
+        var jobs = _queue.ToList();
         _queue.Clear();
-        foreach (var j in ids)
+        foreach (var j in jobs)
             OnEvent?.Invoke(new JsonObject { ["event"] = "text", ["kind"] = "done", ["id"] = JsonUtil.S(j, "id"), ["ok"] = false, ["error"] = "engine", ["cmd"] = JsonUtil.S(j, "cmd") });
         UpdateBusy();
     }

@@ -207,12 +207,12 @@ internal sealed class PhoneShare
                 // Takes the second space-separated token of the request line. For example, "GET
                 // /0123456789abcdef/a.mp3 HTTP/1.1" gives "/0123456789abcdef/a.mp3". A read of 0
                 // bytes gives "", which is a 404.
-                var reqLine = Encoding.UTF8.GetString(buf, 0, Math.Max(0, n)).Split(' ').Skip(1).FirstOrDefault() ?? "";
+                var reqPath = Encoding.UTF8.GetString(buf, 0, Math.Max(0, n)).Split(' ').Skip(1).FirstOrDefault() ?? "";
                 // Copied once, so a Stop after this point does not cut off a transfer that has
                 // already passed the check.
                 var file = _file;
                 // Only the token prefix is compared, so any name after it serves the same file.
-                if (file == null || !reqLine.StartsWith("/" + _token + "/") || !File.Exists(file))
+                if (file == null || !reqPath.StartsWith("/" + _token + "/") || !File.Exists(file))
                 {
                     var nf = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 9\r\nConnection: close\r\n\r\nNot found");
                     st.Write(nf);
