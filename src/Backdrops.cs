@@ -55,7 +55,7 @@ internal static class Backdrops
         void Grad(SKColor c1, SKColor c2, float angle = 0.9f) { using var s = SKShader.CreateLinearGradient(new SKPoint(0, h), new SKPoint(w * angle, 0), new[] { c1, c2}, null, SKShaderTileMode.Clamp); p.Shader = s; p.Style = SKPaintStyle.Fill; c.DrawRect(0, 0, w, h, p); p.Shader = null; }
         void Glow(float x, float y, float r, SKColor col, double a) { if (r <= 0) return; using var s = SKShader.CreateRadialGradient(new SKPoint(x, y), r, new[] { With(col, a), With(col, 0) }, null, SKShaderTileMode.Clamp); p.Shader = s; p.Style = SKPaintStyle.Fill; c.DrawCircle(x, y, r, p); p.Shader = null; }
         void VGrad(SKPoint from, SKPoint to, SKColor[] cols, float[]? pos, SKRect area) { using var s = SKShader.CreateLinearGradient(from, to, cols, pos, SKShaderTileMode.Clamp); p.Shader = s; p.Style = SKPaintStyle.Fill; c.DrawRect(area, p); p.Shader = null; }
-        // shared "night" sky: gradient + stars
+        // shared "night" sky gradient; Stars adds the stars
         void Night(double glowK = 0.35)
         {
             var deep = Mix(theme.B, Rgb(0, 0, 0), 0.6);
@@ -262,8 +262,8 @@ internal static class Backdrops
                     // the zoom breathes.
                     float scale = Math.Max(w / cover.Width, h / cover.Height) * z;
                     // An alpha of 89 is roughly 35% opacity for the backdrop copy of the cover.
-                    using (var blur = new SKPaint { Color = SKColors.White.WithAlpha(89) })
-                        DrawUpright(c, cover, new SKRect((w - cover.Width * scale) / 2, (h - cover.Height * scale) / 2, (w + cover.Width * scale) / 2, (h + cover.Height * scale) / 2), blur);
+                    using (var dim = new SKPaint { Color = SKColors.White.WithAlpha(89) })
+                        DrawUpright(c, cover, new SKRect((w - cover.Width * scale) / 2, (h - cover.Height * scale) / 2, (w + cover.Width * scale) / 2, (h + cover.Height * scale) / 2), dim);
                     Fill(With(Rgb(0, 0, 0), 0.35)); c.DrawRect(0, 0, w, h, p);
                     float side = Math.Min(w, h) * 0.42f;
                     // In portrait the card sits just above the middle, because y points up.

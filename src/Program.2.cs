@@ -151,7 +151,7 @@ internal static class Program
             // Names start with nineteen zero-padded UTC ticks, so ordinal sorting in
             // OpenHandedOver opens requests in the order they were written; the GUID keeps two
             // requests in the same tick apart.
-            string mine = HandOverDir, p = Path.Combine(mine, $"{DateTime.UtcNow.Ticks:D19}-{Guid.NewGuid():N}.txt");
+            string p = Path.Combine(HandOverDir, $"{DateTime.UtcNow.Ticks:D19}-{Guid.NewGuid():N}.txt");
             // UTF-8 without a byte-order mark, so the path read back by ReadAllText carries no
             // leading mark character.
             File.WriteAllText(p + ".tmp", Path.GetFullPath(file), new UTF8Encoding(false));
@@ -199,7 +199,7 @@ internal static class Program
     private static int VideoTest(string dir, string mode)
     {
         string log = Path.Combine(dir, "videotest-" + mode + ".txt");
-        void L(string s) { try { File.AppendAllText(log, s + "\r\n"); } catch (Exception) { } }
+        void Note(string s) { try { File.AppendAllText(log, s + "\r\n"); } catch (Exception) { } }
         try
         {
             AudioIO.Startup();
@@ -208,7 +208,7 @@ internal static class Program
             // both.
             bool hw = mode.StartsWith("hw"), v = !mode.EndsWith("-a"), a = !mode.EndsWith("-v");
             string mp4 = Path.Combine(dir, "videotest-" + mode + ".mp4");
-            L($"open hw={hw} video={v} audio={a}");
+            Note($"open hw={hw} video={v} audio={a}");
             using Mp4Writer w = new(mp4, 1280, 720, 30, 3000000, 44100, hw, v, a);
             // One NV12 frame: the luma plane at 100, the chroma plane at 128.
             byte[] frame = new byte[1280 * 720 * 3 / 2];
@@ -222,16 +222,16 @@ internal static class Program
             for (int n = 0; n < 60; n++)    // two seconds
             {
                 w.WriteVideo(frame, n);
-                if (n == 0) L("first video frame written");
+                if (n == 0) Note("first video frame written");
                 // One second of audio is written every 30 frames, at sample offset 0 and then
                 // 44100, matching the 30 fps video timeline.
-                if (n % 30 == 0) { w.WriteAudio(tone, n / 30 * 44100, 44100); if (n == 0) L("first audio written"); }
+                if (n % 30 == 0) { w.WriteAudio(tone, n / 30 * 44100, 44100); if (n == 0) Note("first audio written"); }
             }
             w.Finish();
-            L($"done {new FileInfo(mp4).Length} bytes");
+            Note($"done {new FileInfo(mp4).Length} bytes");
             return 0;
         }
-        catch (Exception e) { L("error " + e.Message); return 2; }
+        catch (Exception e) { Note("error " + e.Message); return 2; }
     }
 
     internal static async Task RunPageSelfTest(MainForm form)
@@ -390,7 +390,6 @@ internal static class Program
                     Action<JsonObject> fb = VoiceEngine.Fast.OnEvent;
                     VoiceEngine.Fast.OnEvent = o => { fev.Add(o); fb?.Invoke(o); };
                     Stopwatch fsw = Stopwatch.StartNew();
-                    VoiceEngine fast = VoiceEngine.Fast;
                     List<JsonObject> fr = new()
                     {
                         new() { ["cmd"] = "synth", ["id"] = "f0", ["engine"] = "fast", ["sid"] = 3, ["speed"] = 1.0,
@@ -404,7 +403,7 @@ internal static class Program
                         new() { ["cmd"] = "synth", ["id"] = "f4", ["engine"] = "fast", ["sid"] = 3, ["speed"] = 1.0, ["pitch"] = 2.5,
                             ["text"] = "Once upon a time, a little fox found a shiny red button.", ["out"] = Path.Combine(tmp, "fast4.wav") }
                     };
-                    fast.Enqueue(fr);
+                    VoiceEngine.Fast.Enqueue(fr);
                     await Until(() => fev.Count(e => JsonUtil.S(e, "event") == "voice" && JsonUtil.S(e, "state") is "done" or "error") >= 5, 300);
                     foreach (JsonObject e in fev.Where(e => JsonUtil.S(e, "event") == "voice" && JsonUtil.S(e, "state") != "start"))
                         Check(JsonUtil.S(e, "state") == "done" && JsonUtil.D(e, "ms", 99999) < 15000 && new FileInfo(Path.Combine(tmp, "fast" + JsonUtil.S(e, "id")[1..] + ".wav")).Length > 20000,
@@ -427,7 +426,7 @@ internal static class Program
                 if (File.Exists(wav)) continue;    // narration already made it
                 // Three seconds at 24000 Hz, a 180 Hz tone for line 0 and 220 Hz for line 1, with
                 // a slow swell between 0.6 and 1.0 of the 0.3 amplitude.
-                float[] s = new float[(int)(3 * 24000)];
+                float[] s = new float[3 * 24000];
                 for (int n = 0; n < s.Length; n++) s[n] = (float)(0.3 * Math.Sin(2 * Math.PI * (180 + 40 * i) * n / 24000) * (0.6 + 0.4 * Math.Sin(n / 3000.0)));
                 AudioIO.WriteWav(s, 24000, wav, 16);
             }
