@@ -78,9 +78,9 @@ internal sealed class Mp4Writer : IDisposable
     }
 
     /// <summary>count 16-bit mono samples from the start of pcm, placed at sampleOffset on the timeline.</summary>
-    internal void WriteAudio(byte[] pcm, long offset, int count)
+    internal void WriteAudio(byte[] pcm, long sampleOffset, int count)
     {
-        if (_audio >= 0) Write(_audio, pcm, count * 2, offset * 10_000_000L / _rate, count * 10_000_000L / _rate);
+        if (_audio >= 0) Write(_audio, pcm, count * 2, sampleOffset * 10_000_000L / _rate, count * 10_000_000L / _rate);
     }
 
     private void Write(int stream, byte[] data, int bytes, long time, long duration)

@@ -42,12 +42,12 @@ internal sealed class VideoMaker
     {
         try
         {
-            using Look k = new(o);
+            using Look look = new(o);
             string[] words = Tokens(JsonUtil.S(o, "sample"));
             // The sample stands for a four-second caption seen half-way, so karaoke shows lit and unlit words.
-            k.Lay(words.Length > 0 ? [Line(words, [], 0, 4)] : []);
-            using Frame f = new(k.W, k.H);
-            k.Render(f, 2, 0.6f, k.Clip?.At(0), words.Length > 0 ? 0 : -1);
+            look.Lay(words.Length > 0 ? [Line(words, [], 0, 4)] : []);
+            using Frame f = new(look.W, look.H);
+            look.Render(f, 2, 0.6f, look.Clip?.At(0), words.Length > 0 ? 0 : -1);
             File.WriteAllBytes(path, Jpeg(f.Bitmap, 90));
             return true;
         }
@@ -86,7 +86,7 @@ internal sealed class VideoMaker
     private double Build(JsonObject o, string path)
     {
         // The look first, so a backdrop that can't be read fails before the narration is rendered.
-        using Look k = new(o);
+        using Look look = new(o);
         // The narration as an export renders it, chapter by chapter, keeping each item's start for the
         // captions; its own stop, so a cancel here leaves Studio's exports alone.
         var (s, chapters) = Studio.Parse(o);
@@ -112,27 +112,27 @@ internal sealed class VideoMaker
         if (total == 0) throw new InvalidDataException("the chapters have no audio");
 
         int frames = (int)Math.Ceiling(total * (double)Fps / Studio.OutRate);
-        k.Lay(Captions(o, starts, scales));
-        float[]? levels = k.Design == "pulse" ? Levels(parts, frames) : null;
+        look.Lay(Captions(o, starts, scales));
+        float[]? levels = look.Design == "pulse" ? Levels(parts, frames) : null;
         int batch = Environment.GetEnvironmentVariable("KB_VIDEO_SERIAL") is { Length: > 0 } ? 1 : Math.Max(1, Sys.Threads);
-        Frame[] slots = Enumerable.Range(0, batch).Select(_ => new Frame(k.W, k.H)).ToArray();
+        Frame[] slots = Enumerable.Range(0, batch).Select(_ => new Frame(look.W, look.H)).ToArray();
         try
         {
-            using Mp4Writer w = new(path, k.W, k.H, Fps, (int)Math.Min(16_000_000L, (long)k.W * k.H * Fps / 10), (int)Studio.OutRate, false, true, true);
+            using Mp4Writer w = new(path, look.W, look.H, Fps, (int)Math.Min(16_000_000L, (long)look.W * look.H * Fps / 10), (int)Studio.OutRate, false, true, true);
             long heard = 0;
             for (int f0 = 0; f0 < frames; f0 += batch)
             {
                 if (_cancel) return -1;
                 int n = Math.Min(batch, frames - f0);
                 // A chosen video is read in order here; the frames then render side by side.
-                SKImage?[] pics = Enumerable.Range(f0, n).Select(f => k.Clip?.At(f / (double)Fps)).ToArray();
+                SKImage?[] pics = Enumerable.Range(f0, n).Select(f => look.Clip?.At(f / (double)Fps)).ToArray();
                 Parallel.For(0, n, new ParallelOptions { MaxDegreeOfParallelism = batch }, i =>
                 {
                     double t = (f0 + i) / (double)Fps;
-                    k.Render(slots[i], t, levels?[f0 + i] ?? 0, pics[i], Showing(k.Captions, t));
+                    look.Render(slots[i], t, levels?[f0 + i] ?? 0, pics[i], Showing(look.Captions, t));
                     slots[i].ToNv12();
                 });
-                k.Clip?.Drop();
+                look.Clip?.Drop();
                 for (int i = 0; i < n; i++) w.WriteVideo(slots[i].Nv12, f0 + i);
                 heard = WriteAudio(w, parts, heard, Math.Min(total, (long)(f0 + n) * (int)Studio.OutRate / Fps));
                 Progress(0.1 + 0.9 * (f0 + n) / frames);
