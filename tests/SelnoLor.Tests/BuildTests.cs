@@ -3,8 +3,8 @@ using Valnovik.Common;
 
 namespace SelnoLor.Tests;
 
-/// <summary>The rules the build issue joined: the shared library's start-up pieces, the Studio merge
-/// and the mended first-commit lines.</summary>
+/// <summary>The shared library's start-up pieces, JSON numbers, the cancel an EPUB export's chapter
+/// rendering obeys, natural file order and the trash.</summary>
 public class BuildTests
 {
     [Fact]

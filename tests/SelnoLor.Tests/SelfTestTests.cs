@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace SelnoLor.Tests;
 
-/// <summary>`SelnoLor.exe --selftest DIR` end to end, as plan.md runs it: in a network namespace of
+/// <summary>`SelnoLor.exe --selftest DIR` end to end, in a network namespace of
 /// its own (the send-to-phone server), with the engine mirror served there and the download allowed.</summary>
 public class SelfTestTests
 {

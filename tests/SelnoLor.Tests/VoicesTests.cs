@@ -81,7 +81,7 @@ public sealed class Mirror : IDisposable
     public void Dispose() => _tcp.Stop();
 }
 
-/// <summary>Issue 5: the engine download, narration with the studio and the fast voice, a voice from a
+/// <summary>The engine download, narration with the studio and the fast voice, a voice from a
 /// recording, the narration check, and the engines' error paths.</summary>
 public class VoicesTests : IClassFixture<Mirror>
 {

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace SelnoLor.Tests;
 
-/// <summary>Each job's page command through MainForm's router, as an automated run sends it (paths in
+/// <summary>Each page command through MainForm's router, as an automated run sends it (paths in
 /// the message instead of dialogs).</summary>
 public class WindowTests : IClassFixture<Mirror>
 {
