@@ -232,10 +232,10 @@ internal static class SoundLib {
             case "ocean": { int n = N(64); var c = new float[n]; var hp = new LP(); var lp = new LP(); var lp2 = new LP();
                 // An 8-second wave cycle: the gate rises quadratically over the first 40% and then
                 // decays exponentially.
-                for (int i = 0; i < n; i++) { double ph = (i / Sr) % 8, slot = ph / 8;
-                    float gate = (float)(slot < 0.4 ? Math.Pow(slot / 0.4, 2) : Math.Exp(-(slot - 0.4) * 6));
-                    float hiss = hp.Run(rng.F(), Coef(600 + 2500 * gate)); float mix = lp.Run(rng.F(), Coef(90)) * 4f;
-                    c[i] = (hiss - lp2.Run(hiss, Coef(60))) * (0.15f + 0.85f * gate) + mix * 0.3f; }
+                for (int i = 0; i < n; i++) { double sec = (i / Sr) % 8, phase = sec / 8;
+                    float gate = (float)(phase < 0.4 ? Math.Pow(phase / 0.4, 2) : Math.Exp(-(phase - 0.4) * 6));
+                    float hiss = hp.Run(rng.F(), Coef(600 + 2500 * gate)); float rumble = lp.Run(rng.F(), Coef(90)) * 4f;
+                    c[i] = (hiss - lp2.Run(hiss, Coef(60))) * (0.15f + 0.85f * gate) + rumble * 0.3f; }
                 return Loop(c, 4); }
             case "fire": { int n = N(64); var c = new float[n]; var lp = new LP();
                 for (int i = 0; i < n; i++) c[i] = lp.Run(rng.F(), Coef(250)) * 1.6f;
