@@ -345,11 +345,11 @@ internal static class Backdrops
                     // The shift wraps at one cell, so the grid looks the same when it resets; the
                     // slower vertical drift wraps at a cell of its own. The loops start one cell
                     // early to cover that offset.
-                    float shift = T * 8f * U % cell;
+                    float shift = T * 8f * U % cell, drift = T * 4f * U % cell;
                     for (float y = -cell; y < h + cell; y += cell)
                         for (float x = -cell; x < w + cell; x += cell)
                         {
-                            float px = x + shift, py = y + T * 4f * U % cell;
+                            float px = x + shift, py = y + drift;
                             // Two squares rotated 45° apart form an eight-point star at every
                             // cell.
                             foreach (float rot in new[] { phase, phase + MathF.PI / 4 })

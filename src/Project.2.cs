@@ -112,9 +112,10 @@ internal static class Project
             var vd = Store.VoiceDir(uuid); if (vd == null) continue;
             var wav = Path.Combine(vd, "sample.wav"); if (!File.Exists(wav)) continue;
             var d = Path.Combine(dir, "Voice samples"); Directory.CreateDirectory(d);
-            var to = Path.Combine(d, Studio.SafeName(app.Length == 0 ? uuid : app) + ".wav");
+            var sample = Studio.SafeName(app.Length == 0 ? uuid : app);
+            var to = Path.Combine(d, sample + ".wav");
             // Two voices with one name keep both samples: the second becomes "name 2.wav".
-            for (int n = 2; File.Exists(to); n++) to = Path.Combine(d, Studio.SafeName(app.Length == 0 ? uuid : app) + " " + n + ".wav");
+            for (int n = 2; File.Exists(to); n++) to = Path.Combine(d, sample + " " + n + ".wav");
             try { File.Copy(wav, to, true); list.Add("Voice: Voice samples\\" + Path.GetFileName(to)); } catch (Exception) { }
         }
         var kbab = Path.Combine(dir, Studio.SafeName(name) + ".kbab");

@@ -163,10 +163,11 @@ internal static class Project
             if (!File.Exists(wav)) continue;
             var d = Path.Combine(dir, vsub);
             Directory.CreateDirectory(d);
-            var to = Path.Combine(d, Studio.SafeName(n.Length == 0 ? v : n) + ".wav");
+            var sample = Studio.SafeName(n.Length == 0 ? v : n);
+            var to = Path.Combine(d, sample + ".wav");
             // Two voices with one name keep both samples: the second becomes "name 2.wav".
             for (var k = 2; File.Exists(to); k++)
-                to = Path.Combine(d, Studio.SafeName(n.Length == 0 ? v : n) + $" {k}.wav");
+                to = Path.Combine(d, $"{sample} {k}.wav");
             try { File.Copy(wav, to, true);
                 lines.Add($"{L.T("Voice")}: {vsub}\\{Path.GetFileName(to)}"); }
             catch (Exception) { }
